@@ -1,0 +1,61 @@
+using System;
+using System.Runtime.InteropServices;
+namespace Evvovik.License.CryptoModule.Interfaces
+{
+	/// <summary>
+	/// Error codes that ILM return by LM. LM returns 0, if the error was not occurred and LMResponse will not fill the ErrorMessage field.
+	/// </summary>
+	[Guid("A4F1AD71-39F3-413a-B3FC-B7154ECC1AE4")]
+	[ComVisible(true)]
+	public enum ILMErrorCodes
+	{
+		/// <summary>
+		/// Zero means success; every other value is an error, and ErrorMessage is left unfilled
+		/// only for zero.
+		/// </summary>
+		NO_ERROR = 0,
+		ERROR_DONGLE_NOT_PRESENT = 1,
+		/// <summary>
+		/// Members without explicit values number upward from 1, so inserting or reordering a
+		/// member shifts every later code seen by COM clients.
+		/// </summary>
+		ERROR_DONGLE_NOT_REGISTERED,
+		ERROR_DONGLE_INTERNAL_ERROR,
+		ERROR_DONGLE_ACCESS_CODE_IN_VALID,
+		ERROR_DONGLE_ACCESS_CODE_SPENT,
+		ERROR_DONGLE_REVOCATION_CODE_IN_VALID,
+		ERROR_DONGLE_REVOCATION_CODE_ALREADY_USED,
+		ERROR_LICENSE_MANAGER_NOT_INITIALIZE,
+		ERROR_LICENSE_MANAGER_IS_DOWN,
+		ERROR_LICENSE_MANAGER_CAN_NOT_START_UP,
+		ERROR_LICENSES_BUSY,
+		ERROR_LICENSES_NOT_EXIST,
+		ERROR_TICKET_NOT_EXIST,
+		ERROR_TICKET_CAN_NOT_RETURNED,
+		ERROR_TICKET_TIME_EXPIRED,
+		ERROR_TICKET_ALREADY_ISSUED,
+		ERROR_CLIENT_IN_VALID,
+		ERROR_CLIENT_NOT_REGISTERED,
+		ERROR_CLIENT_ALREADY_REGISTERED,
+		ERROR_CLIENT_REGISTER_LIB_VERSION_MISSING,
+		ERROR_CLIENT_REGISTER_LIB_VERSION_IN_VALID,
+		ERROR_CLIENT_REGISTER_CLIENT_ID_MISSING,
+		ERROR_FOLDER_OF_LIB_VERSIONS_NOT_REGISTERED,
+		ERROR_LIB_VERSIONS_NOT_FOUND,
+		ERROR_REQUEST_IN_VALID,
+		ERROR_CRYPTOGRAPHY_ERROR,
+		ERROR_RESPONSE_OF_REGISTER_ABORTED,
+		ERROR_DONGLE_SN_NOT_FOUND,
+		ERROR_FUNCTION_NOT_AVAILABLE,
+		//errors came up later
+		ERROR_ACCESS_CODE_MISSING,
+		ERROR_REVOCATION_CODE_MISSING,
+		ERROR_SERIAL_MISSING,
+		ERROR_FUNCTION_MISSING,
+		ERROR_RESPONSE_OF_CONFIRM_REGISTER_INCORRECT,
+		//error from clients
+		ERROR_LICENSES_DEPLETED,
+		ERROR_GLOBAL
+
+	}
+}

@@ -1,0 +1,11 @@
+namespace norvaLin.Services.Threading
+{
+  /// <summary>
+  /// Numeric values of the image file formats.
+  /// </summary>
+  public enum ImageDiskFormat
+  {
+    Img = 0x00000002,
+    Raw = 0x00000001
+  }
+}
