@@ -6,7 +6,6 @@ using System.IO;
 using System.Security;
 using System.Security.Permissions;
 using System.Runtime.InteropServices;
-using Reporter;
 
 namespace Evvovik.NGImagingServer
 {
@@ -37,7 +36,7 @@ namespace Evvovik.NGImagingServer
         public string m_strVersion;
         private string m_strRootPath;
         [NonSerialized]
-        private Reporter.Reporter m_Reporter;
+        private Reporter m_Reporter;
 
         public enum CONTAINER_STATE
         {
@@ -62,7 +61,7 @@ namespace Evvovik.NGImagingServer
             if (m_strRootPath.EndsWith("\\"))
                 m_strRootPath = m_strRootPath.Substring(0, m_strRootPath.Length - 1);
 
-            m_Reporter = Reporter.Reporter.getInstance();
+            m_Reporter = Reporter.getInstance();
             m_State = CONTAINER_STATE.initialized;
         }
 

@@ -169,6 +169,9 @@ namespace Evvovik.NGServerService
             if (m_NGISService != null)
                 RemotingServices.Disconnect(m_NGISService);
             NativeMethods.SetThreadExecutionState(m_nLastExecutionState);
+            // The reporter's threads would keep the process alive after the service stopped.
+            if (m_Reporter != null)
+                m_Reporter.Stop();
 		}
  
 

@@ -19,7 +19,14 @@ namespace Evvovik.NGImagingServer.Services.Interfaces
 			CLIENTDISCONNECT,
             HEADER,
             SESSIONHANDLE,
-            RECORESTART
+            RECORESTART,
+            // The same events under the names the plug-ins send and handle them by.
+            Header = HEADER,
+            SCS_SESSION_FINISH = HEADER,
+            NotifyExamStart = SESSIONHANDLE,
+            SCS_SESSION_CHANGED = SESSIONHANDLE,
+            cShutdown = RECORESTART,
+            NotifyFakeScan
         }
 
 		[XmlElement("EVENT")]

@@ -1,0 +1,82 @@
+using System.IO;
+using System.Net.Sockets;
+using System.Xml;
+using Evvovik.NGImagingServer.Interfaces;
+using Xunit;
+
+namespace Evvovik.Tests
+{
+    public class ControlServerTests : IClassFixture<ControlServer>
+    {
+        private readonly ControlServer m_Server;
+
+        public ControlServerTests(ControlServer server)
+        {
+            m_Server = server;
+        }
+
+        private static string Request(ulong sessionId, string address)
+        {
+            return "<NGIS><NGIS_HEADER sessionid=\"" + sessionId + "\" type=\"REQUEST\" time=\"2026-12-13T10:00:00\">"
+                + "<SERVICEPROVIDER>" + address + "</SERVICEPROVIDER></NGIS_HEADER>"
+                + "<NGIS_BODY><COMMAND><STATUS/></COMMAND></NGIS_BODY></NGIS>";
+        }
+
+        [Fact]
+        public void SessionIsCreatedAndDeleted()
+        {
+            INGISRemoteService service = m_Server.Connect();
+            ISession first = ControlServer.CreateSession(service);
+            ISession second = ControlServer.CreateSession(service);
+
+            Assert.True(first.SessionID > 0);
+            Assert.NotEqual(first.SessionID, second.SessionID);
+            Assert.Equal("test client", first.ClientDescription);
+            Assert.Equal("Evvovik Control Server", first.GetServerInformation());
+            Assert.Null(service.CreateSession(new System.Collections.Hashtable()));
+            service.DeleteSession(first.SessionID);
+            service.DeleteSession(second.SessionID);
+        }
+
+        [Fact]
+        public void CommandForUnservedAddressGetsFailedResponseOfItsRequest()
+        {
+            ISession session = ControlServer.CreateSession(m_Server.Connect());
+
+            XmlDocument response = new XmlDocument();
+            response.LoadXml(session.SendCmd(Request(session.SessionID, "NOSUCHSERVICE")));
+
+            XmlElement header = (XmlElement)response.SelectSingleNode("/NGIS/NGIS_HEADER");
+            Assert.Equal("RESPONSE", header.GetAttribute("type"));
+            Assert.Equal(session.SessionID.ToString(), header.GetAttribute("sessionid"));
+            Assert.Equal("NOSUCHSERVICE", header.SelectSingleNode("SERVICEPROVIDER").InnerText);
+            XmlElement status = (XmlElement)response.SelectSingleNode("/NGIS/NGIS_BODY/COMMAND/STATUS");
+            Assert.Equal("FAILED", status.GetAttribute("value"));
+            Assert.Contains(((19 << 16) + 269).ToString(), status.OuterXml);
+        }
+
+        [Fact]
+        public void LogLinesStreamOnTheLogPort()
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", ControlServer.LogPort))
+            {
+                StreamReader reader = new StreamReader(client.GetStream());
+                Assert.StartsWith("Connected to Evvovik Control Server", reader.ReadLine());
+                ISession session = ControlServer.CreateSession(m_Server.Connect());
+                Assert.Matches(@"^\d\d:\d\d:\d\d:\d\d\d \[Information\] Session " + session.SessionID + " created for test client", reader.ReadLine());
+            }
+        }
+    }
+
+    public class ControlServerStopTests
+    {
+        [Fact]
+        public void StoppingTheServiceEndsTheServer()
+        {
+            ControlServer server = new ControlServer();
+            Assert.True(server.Stop());
+            ControlServer.WaitForPort(ControlServer.Port, false);
+            ControlServer.WaitForPort(ControlServer.LogPort, false);
+        }
+    }
+}
