@@ -78,9 +78,9 @@ namespace norvaLin.Services
                 m_PathTable.Clear();
             }
 
-            // Paths are made absolute and lower-cased so that relative and differently cased
-            // spellings of one folder share a single entry in the path table.
-            path = System.IO.Path.GetFullPath(path).ToLower();
+            // Paths are made absolute so that relative spellings of one folder share a single
+            // entry in the path table; their case stays, as file systems may tell case apart.
+            path = System.IO.Path.GetFullPath(path);
 
             if (tasklogger != null)
             {

@@ -99,5 +99,14 @@ namespace norvaLin.Services.Threading
 			Dispose(true);
 			GC.SuppressFinalize(this);
 		}
+
+		protected virtual void Dispose(bool disposing)
+		{
+			if (m_pSliceImage3DUShort != null)
+			{
+				Module1.delete(m_pSliceImage3DUShort);
+				m_pSliceImage3DUShort = null;
+			}
+		}
 	}
 }

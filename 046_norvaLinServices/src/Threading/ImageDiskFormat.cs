@@ -6,6 +6,7 @@ namespace norvaLin.Services.Threading
   public enum ImageDiskFormat
   {
     Img = 0x00000002,
-    Raw = 0x00000001
+    Raw = 0x00000001,
+    IMAGEMATRIX_BINARY_SINGLE = 0x00000004
   }
 }

@@ -656,6 +656,14 @@ namespace norvaLin.Services.Threading
                     img.CBCorrectionInfo = CBCorrectionInfo;
                     imageFile = img;
                     break;
+                case ImageDiskFormat.IMAGEMATRIX_BINARY_SINGLE:
+                    // The pixels as 32-bit floats, row by row, without a header.
+                    using (BinaryWriter writer = new BinaryWriter(File.Create(DataFilename)))
+                    {
+                        foreach (ushort value in Data)
+                            writer.Write((float)value);
+                    }
+                    return;
             }
 
             // Any format other than Raw or Img leaves imageFile null, and this line then throws.

@@ -48,6 +48,12 @@ namespace norvaLin.Services.Threading
     /// <summary>
     /// Объекты, используемые задачей отсоединены от памяти. Задача более не функциональна.
     /// </summary>
-    Released = 0x000100
+    Released = 0x000100,
+
+    Created = 0x000200,
+
+    Ended = 0x000400,
+
+    Failed = 0x000800
   }
 }

@@ -240,6 +240,8 @@ namespace norvaLin.Services.IO
         }
     }
 
+    namespace IMGHandler
+    {
     /// <summary>
     /// Reads an image from an image file (*.img)
     /// </summary>
@@ -284,5 +286,6 @@ namespace norvaLin.Services.IO
         {
             return imagedata;
         }
+    }
     }
 }
