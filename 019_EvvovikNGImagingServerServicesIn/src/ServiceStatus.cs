@@ -414,7 +414,12 @@ namespace Evvovik.NGImagingServer.Services.Interfaces
 				xwriter.WriteRaw(m_Substatus.Error.GetXmlString());
 				xwriter.WriteWhitespace("\n");
 				xwriter.WriteWhitespace("  ");
-			}			
+			}
+			else
+			{
+				// A substatus given as text (e.g. the reconstruction's status) goes out as text.
+				xwriter.WriteString(m_strSubstatus);
+			}
 			xwriter.WriteEndElement();
 			xwriter.Flush();
 			xwriter.Close();

@@ -11,7 +11,10 @@ namespace norvaLin.Services.Reconstruction.CBReco
 	/// new values to unused single bits.
 	/// </summary>
 	[Serializable]
-	public enum TaskState : int {NotInitialized = 1, Initializing = 2, Initialized = 4, Starting = 8, Started = 16, Finished = 32, Stopped = 64, Releasing = 128, Released = 256}
+	public enum TaskState : int {NotInitialized = 1, Initializing = 2, Initialized = 4, Starting = 8, Started = 16, Finished = 32, Stopped = 64, Releasing = 128, Released = 256,
+		Created = 512, Ended = 1024, Failed = 2048,
+		// The names the client (CBRecoCtrl) compares with, for the states the server writes.
+		cIdle = Created, cReady = Initialized, cRunning = Started, cCompleted = Ended, cStopped = Stopped, cReleasing = Releasing, cReleased = Released}
 
 	[Serializable]
 	public class TaskStatus : ITaskStatus

@@ -685,7 +685,6 @@ namespace norvaLin.Services.Reconstruction.CBReco
             IsStopping = true;
             while (IsListening)
             {
-                Application.DoEvents();
                 System.Threading.Thread.Sleep(1000);
                 this.WriteLog("Stopping RecoServer...", true);
             }
@@ -1072,7 +1071,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
             commandDoc.Load(scanXmlPath);
 
             UpdateVIEWsinExam(ref commandDoc);
-            XmlNode commandStatusNode = commandDoc.SelectSingleNode("STATUS");
+            XmlNode commandStatusNode = commandDoc.DocumentElement.SelectSingleNode("STATUS");
             if (commandStatusNode == null)
             {
                 commandStatusNode = commandDoc.CreateElement("STATUS");
