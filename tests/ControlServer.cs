@@ -64,6 +64,13 @@ namespace Evvovik.Tests
             return service.CreateSession(props);
         }
 
+        public static string Request(ulong sessionId, string address, string command)
+        {
+            return "<NGIS><NGIS_HEADER sessionid=\"" + sessionId + "\" type=\"REQUEST\" time=\"2026-12-13T10:00:00\">"
+                + "<SERVICEPROVIDER>" + address + "</SERVICEPROVIDER></NGIS_HEADER>"
+                + "<NGIS_BODY>" + command + "</NGIS_BODY></NGIS>";
+        }
+
         /// <summary>
         /// Stops the service as the README does (SIGTERM to the process in the lock file) and
         /// tells whether the process ended within 20 s.

@@ -17,9 +17,7 @@ namespace Evvovik.Tests
 
         private static string Request(ulong sessionId, string address)
         {
-            return "<NGIS><NGIS_HEADER sessionid=\"" + sessionId + "\" type=\"REQUEST\" time=\"2026-12-13T10:00:00\">"
-                + "<SERVICEPROVIDER>" + address + "</SERVICEPROVIDER></NGIS_HEADER>"
-                + "<NGIS_BODY><COMMAND><STATUS/></COMMAND></NGIS_BODY></NGIS>";
+            return ControlServer.Request(sessionId, address, "<COMMAND><STATUS/></COMMAND>");
         }
 
         [Fact]

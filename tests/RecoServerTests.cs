@@ -123,8 +123,7 @@ namespace Evvovik.Tests
             using (ControlServer control = new ControlServer())
             {
                 ISession session = ControlServer.CreateSession(control.Connect());
-                string response = session.SendCmd("<NGIS><NGIS_HEADER sessionid=\"" + session.SessionID + "\" type=\"REQUEST\" time=\"\">"
-                    + "<SERVICEPROVIDER>RECOSERVER</SERVICEPROVIDER></NGIS_HEADER><NGIS_BODY><COMMAND><GETRECOSTATUS/></COMMAND></NGIS_BODY></NGIS>");
+                string response = session.SendCmd(ControlServer.Request(session.SessionID, "RECOSERVER", "<COMMAND><GETRECOSTATUS/></COMMAND>"));
 
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(response);

@@ -49,6 +49,9 @@ namespace Evvovik.NGImagingServer.Services
             Boolean bRestartServer = false;
             strXMLBody = Cmd.strXMLBody;
             strXMLHeader = Cmd.strXMLHeader;
+            // The last command's header and session serve a later HOSTBREAK (Stop).
+            m_strCmdHeader = strXMLHeader;
+            m_ulLastHeaderSCSSessionID = Cmd.ulSessionID;
             m_Reporter.Information("Calling NGScanServer...");
             try
             {
