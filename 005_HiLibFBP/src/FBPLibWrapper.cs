@@ -3,8 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using norvaLin.Services.Reconstruction.FBP;
-using norvaLin.Services.Threading.TaskInterop;
-using norvaLin.Services.Threading.TaskVolume;
+using norvaLin.Services.Threading;
 
 namespace HiLib.FBP
 {
@@ -22,6 +21,8 @@ namespace HiLib.FBP
             Upper = 2,
             NoClipping = 1,
             Unknown = 0,
+            Full = 4,
+            Partial = 5,
         }
 
         private unsafe delegate void WrappedProgressReceiverDelegate(int progress, sbyte* progressDescription);

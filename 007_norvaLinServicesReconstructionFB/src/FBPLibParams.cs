@@ -20,7 +20,10 @@ namespace norvaLin.Services.Reconstruction.FBP
         public enum DiaphragmModeEnum : int
         {
             Unknown = 0, Comfort = 1, ComfortLowerJaw = 2, ComfortUpperJaw = 3,
-            Compact = 4, CompactLowerJaw = 5, CompactUpperJaw = 6
+            Compact = 4, CompactLowerJaw = 5, CompactUpperJaw = 6,
+            // The diaphragm modes the dose calculation (FBPLibAddin) tells apart.
+            OpenBeamWithCentralStop = 7, Beam_85_30 = 8, Beam_85_25 = 9, Pulse_85_30 = 10,
+            Flashlight_85_30 = 11, Pulse_85_25 = 12, Flashlight_85_25 = 13
         };
 
         /// <summary>

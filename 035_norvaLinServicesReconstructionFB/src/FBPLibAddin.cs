@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using HiLib.FBP;
-using norvaLin.Services.Reconstruction.FBP.Interop;
 using norvaLin.Services.Threading;
 using norvaLin.Utilities.Logging;
 using Microsoft.VisualBasic.Devices;
@@ -307,7 +306,7 @@ namespace norvaLin.Services.Reconstruction.FBP
             {
                 Initialize(imageIn);
             }
-            m_FBPLib.ProcessImage((uint[])imageIn.Data, (int)imageIn.Index);
+            m_FBPLib.ProcessImage(imageIn.Data, (int)imageIn.Index);
             try
             {
                 if (m_Params.XRayDoseParams == null)
@@ -343,8 +342,8 @@ namespace norvaLin.Services.Reconstruction.FBP
             TaskImage timg = new TaskImage((uint)m_Params.VolSizeX, (uint)m_Params.VolSizeY, index);
             int nSliceSize = m_Params.VolSizeX * m_Params.VolSizeY;
 
-            m_FBPLib.getVolumeSlice(index, (uint[])timg.Data);
-            ulong crc = m_FBPLib.ComputeSliceCRC((uint[])timg.Data, nSliceSize);
+            m_FBPLib.getVolumeSlice(index, timg.Data);
+            ulong crc = m_FBPLib.ComputeSliceCRC(timg.Data, nSliceSize);
             // Appends to the same string as CreateTaskVolume, so it is valid only if slices are
             // fetched once each, in order. The hex values are joined by "-" with none after the
             // last slice.

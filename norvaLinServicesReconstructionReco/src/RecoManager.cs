@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Xml;
 using norvaLin.Services.Correction;
+using norvaLin.Services.IO;
 using norvaLin.Services.Reconstruction.FBP;
 using norvaLin.Services.Threading;
 
@@ -29,6 +31,7 @@ namespace norvaLin.Services.Reconstruction.Reco
         private AutoResetEvent m_ImageEvent = new AutoResetEvent(false);
         private uint m_ProcessedImages;
         private Dictionary<string, string> m_OutPaths = new Dictionary<string, string>();
+        private TaskVolume m_Volume;
 
         public RecoManager()
         {
@@ -67,6 +70,8 @@ namespace norvaLin.Services.Reconstruction.Reco
             XmlElement root = job.DocumentElement;
             XmlNode taskParams = root.SelectSingleNode("RecoParams | ServiceParams");
             m_Params = GenericSerializer<TaskParams>.FromXmlStringIgnoreParentName(taskParams.OuterXml);
+            if (string.IsNullOrEmpty(m_Params.CalibrationPath))
+                m_Params.CalibrationPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "evvovik"), "Calibration") + Path.DirectorySeparatorChar;
 
             foreach (XmlNode correction in root.SelectNodes("Correction/CorrectionPlugin"))
             {
@@ -154,6 +159,24 @@ namespace norvaLin.Services.Reconstruction.Reco
             Status.ProgressDescription = "Final processing";
             Status.Result = m_Processor.FinalProcessing();
             m_OutPaths[m_Processor.Name] = m_Processor.Params.DestinationPath;
+            m_Volume = m_Processor.GetTaskVolume() as TaskVolume;
+            if (m_Volume != null)
+                WriteVolume(m_Volume, m_Processor.Params.DestinationPath);
+        }
+
+        private static unsafe void WriteVolume(TaskVolume volume, string folder)
+        {
+            HiLib.NImage.o* image = (HiLib.NImage.o*)volume.GetVolumeAsSliceImage3D();
+            for (int z = 0; z < volume.SizeZ; z++)
+            {
+                ushort[] slice = new ushort[volume.SliceSize];
+                for (int i = 0; i < slice.Length; i++)
+                    slice[i] = image->Slices[z][i];
+                IMGImageFile file = new IMGImageFile(volume.SizeX, volume.SizeY);
+                file.CBTag.PartImageNo = (ushort)(z + 1);
+                file.CBTag.NoOfPartImages = (ushort)volume.SizeZ;
+                file.Write(Path.Combine(folder, "slice_" + z.ToString("D3") + ".img"), slice);
+            }
         }
 
         private void OnPluginProgress(int progress, string progressDescription)
@@ -177,6 +200,9 @@ namespace norvaLin.Services.Reconstruction.Reco
             if (m_Processor != null)
                 m_Processor.Release();
             m_Processor = null;
+            if (m_Volume != null)
+                m_Volume.Dispose();
+            m_Volume = null;
         }
 
         public override void OnProcessEnd()

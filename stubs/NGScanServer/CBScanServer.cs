@@ -138,6 +138,8 @@ namespace NGScanServer
                 header.SensorType = 9;
                 header.GeoCalibID = 5;
                 header.SequenceID = 50005;
+                // dose area product (mGy mm2) growing with tube current, voltage and exposure time
+                header.DoseAreaProduct = (uint)(header.MA / 100 * header.KV / 100 * session.Images * header.XrayPulseWidth);
                 string file = Path.Combine(session.Folder, session.Id + "_" + n.ToString("D3") + ".img");
                 image.Write(file, ScanGeometry.Project(ScanGeometry.Angle(n - 1, session.Images)));
                 m_Progress = (uint)(n * 100 / session.Images);

@@ -42,6 +42,22 @@ namespace NGScanServer
         }
 
         /// <summary>
+        /// The row-major 3x4 projection matrix of the given angle: world point (mm) to detector
+        /// pixel (u, v) in homogeneous coordinates, the third one the depth from the source.
+        /// </summary>
+        public static double[] Matrix(double angle)
+        {
+            double c = Math.Cos(angle), s = Math.Sin(angle), f = DetectorDistance / PixelPitch;
+            double cu = Width / 2.0 - 0.5, cv = Height / 2.0 - 0.5;
+            return new double[]
+            {
+                -f * s - cu * c, f * c - cu * s, 0, cu * SourceDistance,
+                -cv * c, -cv * s, f, cv * SourceDistance,
+                -c, -s, 0, SourceDistance
+            };
+        }
+
+        /// <summary>
         /// One raw projection of the phantom: the unattenuated intensity weakened along each ray
         /// by the length it runs through the sphere.
         /// </summary>

@@ -426,6 +426,11 @@ namespace norvaLin.Services.Threading
     [Serializable]
     public class TaskImage : ITaskImage
     {
+        /// <summary>
+        /// The sensor types of the image header's SensorType (low byte).
+        /// </summary>
+        public enum ESensorType : int { Intensifier0 = 0, Intensifier1 = 1, FPD = 2 };
+
         private string m_UID;
 
         private ushort[] m_Data;

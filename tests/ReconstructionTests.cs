@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using HiLib.Calibration;
+using norvaLin.Services.IO;
+using norvaLin.Services.Reconstruction.CBReco;
+using norvaLin.Services.Reconstruction.FBP;
+using NGScanServer;
+using Xunit;
+
+namespace Evvovik.Tests
+{
+    /// <summary>
+    /// A scan of the device stand-in's sphere phantom reconstructed with the nominal geometry of
+    /// its circular scan, calibrated as geo05.bin in the server's calibration folder.
+    /// </summary>
+    public class ReconstructionTests : IClassFixture<RecoServer>, IDisposable
+    {
+        public const int Projections = 36, Size = 64;
+        public static readonly string CalibrationPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "evvovik", "Calibration") + "/";
+        private readonly string m_Container = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + "/";
+
+        public ReconstructionTests(RecoServer server)
+        {
+            Directory.CreateDirectory(m_Container);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_Container, true);
+        }
+
+        public static void WriteGeometricCalibration()
+        {
+            Directory.CreateDirectory(CalibrationPath);
+            GeometricParametersIO io = new GeometricParametersIO();
+            double[] matrices = Enumerable.Range(0, Projections).SelectMany(n => ScanGeometry.Matrix(ScanGeometry.Angle(n, Projections))).ToArray();
+            io.SetMatrices(matrices, Projections);
+            io.SaveToFile(CalibrationPath + "geo05.bin", Enumerable.Range(1, Projections).Select(n => n - 30.5).ToArray(), ScanGeometry.Width, ScanGeometry.Height);
+        }
+
+        /// <summary>The device stand-in's scan: session id and raw files.</summary>
+        public static string[] Scan(string container, out string sessionId)
+        {
+            string exam = ScanServerTests.Exam(container, Projections);
+            new CBScanServerClass().SendCmd(ref exam, "");
+            XmlDocument reply = new XmlDocument();
+            reply.LoadXml(exam);
+            sessionId = ((XmlElement)reply.SelectSingleNode("//PROPERTY[@name='NGSESSIONID']")).GetAttribute("value");
+            string folder = Path.Combine(container, sessionId + "_raw");
+            for (int i = 0; i < 300 && (!Directory.Exists(folder) || Directory.GetFiles(folder, "*.img").Length < Projections); i++)
+                Thread.Sleep(50);
+            Thread.Sleep(100);
+            string[] files = Directory.GetFiles(folder, "*.img");
+            Array.Sort(files);
+            return files;
+        }
+
+        private static string Volume()
+        {
+            return "<FBPParams><LibParams><VolSizeX>" + Size + "</VolSizeX><VolSizeY>" + Size + "</VolSizeY><VolSizeZ>" + Size + "</VolSizeZ></LibParams></FBPParams>";
+        }
+
+        /// <summary>The voxel column of the sphere's centre (x = 8 mm) at the chosen voxel size.</summary>
+        private static int SphereColumn(double voxel)
+        {
+            return (int)Math.Round(ScanGeometry.SphereCentre[0] / voxel + (Size - 1) / 2.0);
+        }
+
+        private TaskStatus Reconstruct(out string sessionId, int images = Projections)
+        {
+            string[] files = Scan(m_Container, out sessionId).Take(images).ToArray();
+            CBReco client = RecoServer.Connect();
+            try
+            {
+                client.Initialize(RecoServer.Exam(m_Container, sessionId, Projections, null, Volume()));
+                client.Start();
+                for (int i = 0; i < files.Length; i++)
+                    client.NextImage(new norvaLin.Services.Reconstruction.CBReco.TaskImage(files[i], 0, 0, i).GetXmlString());
+                return RecoServer.WaitForState(client, TaskState.cCompleted);
+            }
+            finally
+            {
+                client.Release();
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void ExamIsReconstructedIntoTheVolumeOfThePhantom()
+        {
+            WriteGeometricCalibration();
+            string sessionId;
+            TaskStatus status = Reconstruct(out sessionId);
+
+            Assert.Null(status.Error);
+            Assert.Equal(100u, status.Progress);
+            string volume = Path.Combine(m_Container, sessionId + "_vol_0");
+            XmlDocument description = new XmlDocument();
+            description.Load(Path.Combine(volume, sessionId + "_vol_0.xml"));
+            Assert.Equal("CRC-CB", description.SelectSingleNode("//SliceCheckType").InnerText);
+            Assert.Equal(Size, description.SelectSingleNode("//SliceCheckValue").InnerText.Split('-').Length);
+            Assert.Equal("2142", description.SelectSingleNode("//XRayDoseParams/DoseAreaProduct").InnerText);
+            double voxel = double.Parse(description.SelectSingleNode("//VoxelSizeX").InnerText, System.Globalization.CultureInfo.InvariantCulture);
+
+            IMGImageFile slice = new IMGImageFile();
+            ushort[] voxels = slice.Read(Path.Combine(volume, "slice_032.img"));
+            int inside = voxels[32 * Size + SphereColumn(voxel)], outside = voxels[32 * Size + SphereColumn(-voxel * 1.0)], corner = voxels[2 * Size + 2];
+            Assert.True(inside > 1300 && inside < 1800, "sphere (HU 500 + 1024): " + inside);
+            Assert.True(outside < 800 && corner < 800, "air (window floor -400 + 1024): " + outside + ", " + corner);
+        }
+
+        [Fact]
+        public void ExamWithoutItsCalibrationFileFailsWithTaskError()
+        {
+            File.Delete(CalibrationPath + "geo05.bin");
+            string sessionId;
+            TaskStatus status = Reconstruct(out sessionId, 1);
+
+            Assert.NotNull(status.Error);
+            Assert.Equal("TaskManagerProcessError", status.Error.Name);
+            Assert.Contains("projection matrices", status.Error.Message);
+        }
+
+        [Fact]
+        public void SlicingReconstructsAxialSagittalAndCoronalSlices()
+        {
+            WriteGeometricCalibration();
+            string sessionId;
+            string[] files = Scan(m_Container, out sessionId);
+            FBPLibParams parameters = new FBPLibParams();
+            parameters.VolSizeX = parameters.VolSizeY = parameters.VolSizeZ = Size;
+            parameters.CalibrationPath = CalibrationPath;
+            FBPLibSlicing slicing = new FBPLibSlicing();
+            int column = 0;
+            slicing.Initialize(parameters, new[] { 32 }, new[] { 32 }, new[] { 32 });
+            foreach (string file in files)
+            {
+                norvaLin.Services.Threading.TaskImage image = new norvaLin.Services.Threading.TaskImage(file, 0, 0, -1);
+                image.LoadImageFromDisc(norvaLin.Services.Threading.ImageDiskFormat.Img);
+                slicing.ProcessImage(image);
+            }
+            slicing.ProcessSlices();
+            column = SphereColumn(slicing.Params.VoxelSizeX);
+
+            ushort[] axial = slicing.GetSlice(32, FBPLibSlicing.Orientation.XY).Data;
+            ushort[] coronal = slicing.GetSlice(32, FBPLibSlicing.Orientation.ZX).Data;
+            ushort[] sagittal = slicing.GetSlice(32, FBPLibSlicing.Orientation.ZY).Data;
+            slicing.Release();
+
+            Assert.True(axial[32 * Size + column] > 1300 && axial[32 * Size + (Size - 1 - column)] < 800);
+            Assert.True(coronal[32 * Size + column] > 1300 && coronal[5 * Size + column] < 800);
+            Assert.True(sagittal[32 * Size + 32] > 1300 && sagittal[32 * Size + 3] < 800, "the plane x = 0 cuts the sphere");
+        }
+    }
+}
