@@ -43,7 +43,8 @@ namespace Evvovik.Tests
 
         public void Dispose()
         {
-            Process.Start("kill", m_Process.Id.ToString()).WaitForExit();
+            // the control server's watchdog may have restarted it as its own child
+            Process.Start("pkill", "-f CBRecoService.exe").WaitForExit();
             m_Process.WaitForExit(20000);
             ControlServer.WaitForPort(Port, false);
         }

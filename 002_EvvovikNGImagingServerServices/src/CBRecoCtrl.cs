@@ -1410,7 +1410,8 @@ namespace Evvovik.NGImagingServer.Services
             }
 
             // Add new imagefilter
-            m_FileWatch.Path = m_strRawImgFullPath + m_strSessionID + "_raw\\";
+            // The watcher's native backend does not map Windows separators as the file calls do.
+            m_FileWatch.Path = (m_strRawImgFullPath + m_strSessionID + "_raw\\").Replace('\\', System.IO.Path.DirectorySeparatorChar);
             m_FileWatch.InternalBufferSize = 65536;
 
 

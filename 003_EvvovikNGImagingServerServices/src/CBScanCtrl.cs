@@ -383,11 +383,11 @@ namespace Evvovik.NGImagingServer.Services
 				}
 
 				Thread.Sleep(50);
-			} while (m_ServiceStatus.State == State.stateWorking  && (m_ServiceStatus.StateDescription.CompareTo("Abort request not accepted") != 0));
+			} while (m_ServiceStatus.State == State.stateWorking  && (m_ServiceStatus.StateDescription.CompareTo("TAG_ABORT_NOT_ACCEPTED") != 0));
 			//-------------------------------------------------------------------------
 
 			// If scanning / reconstruction task already finished
-			if (m_ServiceStatus.StateDescription.CompareTo("Abort request not accepted") == 0)
+			if (m_ServiceStatus.StateDescription.CompareTo("TAG_ABORT_NOT_ACCEPTED") == 0)
 			{
 				m_fDoAbort = false;
 

@@ -43,7 +43,10 @@ namespace Evvovik.NGImagingServer
             initialized,
             working,
             ready,
-            finished
+            finished,
+            // The names ScanCommand sets; the file keeps the names above.
+            SCANNING = working,
+            FINISHED = finished
         }
 
         public DataContainer()

@@ -21,6 +21,8 @@ namespace Evvovik.NGImagingServer.Services.Interfaces
 		finished,
 		FINISHED = finished,
 		Service = finished,
+		// CBCtrl reads the raw image count (param2) of this state.
+		Scan = finished,
 		failure,
 		FAILED = failure,
 		Failed = failure,
@@ -29,7 +31,6 @@ namespace Evvovik.NGImagingServer.Services.Interfaces
 		ReadyForXray,
 		WAITING = ReadyForXray,
 		ScanInProgress,
-		Scan = ScanInProgress,
 		ImageInProgress,
 		ReadyForRescueImage,
 		ReadyForRecording,

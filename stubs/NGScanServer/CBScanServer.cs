@@ -2,7 +2,8 @@
 // which these machines lack: only the members CBCtrl calls. An EXAM or SERVICE command opens a
 // scan session and "acquires": it writes raw projections of a phantom (ScanGeometry) as .img files
 // into <DATACONTAINER fullpath><NGSESSIONID>_raw/<NGSESSIONID>_NNN.img, one after another, while
-// GetStatus reports ready, running and finished with the progress. DEVICECMD HostBreak stops it.
+// GetStatus reports ready (2 s, until the exposure), running and finished (param2: the images
+// written) with the progress. DEVICECMD HostBreak stops it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,6 +34,7 @@ namespace NGScanServer
         private readonly object m_Lock = new object();
         private string m_State = "initialized";
         private uint m_Progress;
+        private int m_Images;
         private Thread m_Acquisition;
         private volatile bool m_Break;
 
@@ -121,9 +123,11 @@ namespace NGScanServer
         private void Acquisition(Session session)
         {
             Directory.CreateDirectory(session.Folder);
-            Thread.Sleep(200);
+            // ready until the operator releases the exposure
+            Thread.Sleep(2000);
             m_State = "running";
-            for (int n = 1; n <= session.Images && !m_Break; n++)
+            int n = 1;
+            for (; n <= session.Images && !m_Break; n++)
             {
                 IMGImageFile image = new IMGImageFile(ScanGeometry.Width, ScanGeometry.Height);
                 CIMGCBInfoData header = image.CBTag;
@@ -145,6 +149,7 @@ namespace NGScanServer
                 m_Progress = (uint)(n * 100 / session.Images);
                 Thread.Sleep(20);
             }
+            m_Images = n - 1;
             m_State = "finished";
         }
 
@@ -161,7 +166,8 @@ namespace NGScanServer
             string state = m_State, progress = m_Progress.ToString();
             return "<STATUS value=\"OK\"><NAME value=\"SCANSERVER\"/><STATE value=\"" + state + "\"/><DESCRIPTION value=\"\"/>"
                 + "<PROGRESS value=\"" + progress + "\"/><ERROR value=\"0\"><MESSAGE/><TIME/></ERROR>"
-                + "<SUBSTATUS value=\"OK\"><STATE value=\"" + state + "\"/><DESCRIPTION value=\"" + state + "\"/>"
+                + "<SUBSTATUS value=\"OK\"><STATE value=\"" + state + "\"" + (state == "finished" ? " param2=\"" + m_Images + "\"" : "") + "/>"
+                + "<DESCRIPTION value=\"" + state + "\"/>"
                 + "<PROGRESS value=\"" + progress + "\"/><ERROR value=\"0\"><MESSAGE/><TIME/></ERROR></SUBSTATUS></STATUS>";
         }
 
