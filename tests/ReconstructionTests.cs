@@ -32,13 +32,25 @@ namespace Evvovik.Tests
             Directory.Delete(m_Container, true);
         }
 
-        public static void WriteGeometricCalibration()
+        /// <summary>
+        /// The nominal matrices, for images with the given border added on every side.
+        /// </summary>
+        public static void WriteGeometricCalibration(int border = 0)
         {
             Directory.CreateDirectory(CalibrationPath);
             GeometricParametersIO io = new GeometricParametersIO();
-            double[] matrices = Enumerable.Range(0, Projections).SelectMany(n => ScanGeometry.Matrix(ScanGeometry.Angle(n, Projections))).ToArray();
+            double[] matrices = Enumerable.Range(0, Projections).SelectMany(n =>
+            {
+                double[] m = ScanGeometry.Matrix(ScanGeometry.Angle(n, Projections));
+                for (int j = 0; j < 4; j++)
+                {
+                    m[j] += border * m[8 + j];
+                    m[4 + j] += border * m[8 + j];
+                }
+                return m;
+            }).ToArray();
             io.SetMatrices(matrices, Projections);
-            io.SaveToFile(CalibrationPath + "geo05.bin", Enumerable.Range(1, Projections).Select(n => n - 30.5).ToArray(), ScanGeometry.Width, ScanGeometry.Height);
+            io.SaveToFile(CalibrationPath + "geo05.bin", Enumerable.Range(1, Projections).Select(n => n - 30.5).ToArray(), ScanGeometry.Width + 2 * border, ScanGeometry.Height + 2 * border);
         }
 
         /// <summary>The device stand-in's scan: session id and raw files.</summary>
@@ -69,13 +81,13 @@ namespace Evvovik.Tests
             return (int)Math.Round(ScanGeometry.SphereCentre[0] / voxel + (Size - 1) / 2.0);
         }
 
-        private TaskStatus Reconstruct(out string sessionId, int images = Projections)
+        public TaskStatus Reconstruct(out string sessionId, int images = Projections, string correction = null)
         {
             string[] files = Scan(m_Container, out sessionId).Take(images).ToArray();
             CBReco client = RecoServer.Connect();
             try
             {
-                client.Initialize(RecoServer.Exam(m_Container, sessionId, Projections, null, Volume()));
+                client.Initialize(RecoServer.Exam(m_Container, sessionId, Projections, correction, Volume()));
                 client.Start();
                 for (int i = 0; i < files.Length; i++)
                     client.NextImage(new norvaLin.Services.Reconstruction.CBReco.TaskImage(files[i], 0, 0, i).GetXmlString());
@@ -94,7 +106,11 @@ namespace Evvovik.Tests
             WriteGeometricCalibration();
             string sessionId;
             TaskStatus status = Reconstruct(out sessionId);
+            AssertPhantomVolume(status, sessionId);
+        }
 
+        public void AssertPhantomVolume(TaskStatus status, string sessionId)
+        {
             Assert.Null(status.Error);
             Assert.Equal(100u, status.Progress);
             string volume = Path.Combine(m_Container, sessionId + "_vol_0");

@@ -136,8 +136,12 @@ namespace norvaLin.Services.Reconstruction.Reco
                 }
                 m_CorrectionsInitialized = true;
             }
+            string source = image.DataFilename;
             foreach (ICorrectionPlugin correction in m_Corrections)
                 correction.ProcessImage(image, out image);
+            // a corrected image stands for the raw file it came from
+            if (string.IsNullOrEmpty(image.DataFilename))
+                image.DataFilename = source;
             if (m_Processor != null)
                 m_Processor.ProcessImage(image);
 

@@ -17,9 +17,49 @@ namespace HiLib.Calibration
         #region Members
 
         private readonly ShadingCorrectionHandle m_spCorrection;
+        private bool m_fCorrectBlemishes;
+        private double m_dDCValue;
+        private int m_nCutoff;
         #endregion
 
         #region Methods
+
+        public ShadingCorrectionWrapper()
+        {
+            m_spCorrection = ShadingCorrectionHandle.Create();
+        }
+
+        /// <summary>
+        /// Loads the shading matrix file the parameters name for the images of the correction
+        /// parameters; false if it is missing or made for another size. CorrectionMode 2 adds the
+        /// constant DC value; blemishes are corrected unless BlemishMode says otherwise.
+        /// </summary>
+        public bool Init(norvaLin.Services.Correction.CorrectionParams correctionParams,
+            norvaLin.Services.Correction.Shading.CorrectionShadingParams shadingParams, int force)
+        {
+            m_fCorrectBlemishes = shadingParams.BlemishMode != norvaLin.Services.Correction.Shading.CorrectionShadingParams.BlemishModeEnum.NoBlemishCorrection;
+            m_dDCValue = shadingParams.CorrectionMode == 2 ? shadingParams.ConstantDCValue : 0;
+            m_nCutoff = correctionParams.Cutoff > 0 ? correctionParams.Cutoff : (1 << (int)correctionParams.ImageInBitDepth) - 1;
+            return ShadingCorrection.Matrix(ShadingCorrectionHandle.GetPointer(m_spCorrection)).Load(
+                shadingParams.ShadingMatrixFilename, (int)correctionParams.ImageInSizeX, (int)correctionParams.ImageInSizeY);
+        }
+
+        /// <summary>
+        /// Corrects the image in place; false if no matrix of its size is loaded.
+        /// </summary>
+        public bool ProcessImage(ushort[] data, int index, uint greyFilterState)
+        {
+            return ProcessImage(data, index, greyFilterState, new ShadingQuality_NET());
+        }
+
+        public bool ProcessImage(ushort[] data, int index, uint greyFilterState, ShadingQuality_NET quality)
+        {
+            ShadingMatrix matrix = ShadingCorrection.Matrix(ShadingCorrectionHandle.GetPointer(m_spCorrection));
+            if (matrix.Offset == null || matrix.Offset.Length != data.Length)
+                return false;
+            matrix.Correct(data, m_dDCValue, m_fCorrectBlemishes, m_nCutoff, out quality.fMean, out quality.fVariance);
+            return true;
+        }
 
         /// <summary>
         /// Releases the handle only when disposing is true; a false call frees nothing here. U1
