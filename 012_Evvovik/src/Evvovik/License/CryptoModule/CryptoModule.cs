@@ -726,8 +726,9 @@ namespace Evvovik.License.CryptoModule
     ser.Serialize(writer, command, ns);
 
     retVal = writer.ToString();
-    int start = retVal.IndexOf("\r\n");
-    retVal = retVal.Substring(start+2);
+    // drops the XML declaration, the first line, whatever the platform's line end
+    int start = retVal.IndexOf('\n');
+    retVal = retVal.Substring(start+1);
     retVal = retVal.Replace("\"", "'");
     retVal = retVal.Replace("<Xml", "<");
     retVal = retVal.Replace("</Xml", "</");
