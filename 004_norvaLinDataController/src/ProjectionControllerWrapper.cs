@@ -1,12 +1,12 @@
 using System;
 using norvaLin.Services.Threading;
 using HiLib.NImage;
-using Curves = norvaLin.CB.Panorama.Curves;
+
 
 namespace norvaLin.DataController
 {
     /*注意： abstract 表示不能通过new实例化此类，即此类只能通过继承来实现*/
-    public abstract class ProjectionControllerWrapper : IDisposable
+    public abstract partial class ProjectionControllerWrapper : IDisposable
     {
         public void SetSlicesParams(int width, int height, int numSlices, double samplX, double samplY, double samplZ)
         {

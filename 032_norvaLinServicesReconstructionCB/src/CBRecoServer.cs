@@ -1055,7 +1055,8 @@ namespace norvaLin.Services.Reconstruction.CBReco
         
         private void FinishInputCommand(TaskStatus taskStatus)
         {
-            if (m_InputCommandIsFinished || taskStatus.State == TaskState.Failed)
+            // The exam is finished once the task no longer runs, with the plug-ins' outputs known.
+            if (m_InputCommandIsFinished || taskStatus.State == TaskState.Failed || taskStatus.State == TaskState.Started)
             {
                 return;
             }

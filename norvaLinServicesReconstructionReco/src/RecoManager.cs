@@ -6,6 +6,7 @@ using System.Xml;
 using norvaLin.Services.Correction;
 using norvaLin.Services.IO;
 using norvaLin.Services.Reconstruction.FBP;
+using norvaLin.Services.Reconstruction.Projection;
 using norvaLin.Services.Threading;
 
 namespace norvaLin.Services.Reconstruction.Reco
@@ -18,7 +19,12 @@ namespace norvaLin.Services.Reconstruction.Reco
     /// the plug-in's final processing.
     /// Sections: Correction/CorrectionPlugin (Name, CorrectionPluginParams) in order; FBP holds
     /// the FBPParams of "FBPLibAddin"; Calibration/CalibrationPlugin/Name and
-    /// Custom/CustomPlugin/Name name the plug-in that gets the whole section.
+    /// Custom/CustomPlugin/Name name the plug-in that gets the whole section. The volume of the
+    /// FBP is written to its destination folder as one .img file a slice (slice_NNN.img); the
+    /// projection plug-ins (Projection/ProjectionPlugin, each given its element) then get the
+    /// volume and their images go to &lt;DestinationPath&gt;/&lt;ScanID&gt;_&lt;Name&gt;/ with the
+    /// result XML. A job without a calibration folder uses the server's
+    /// (&lt;ProgramData&gt;/evvovik/Calibration/).
     /// </summary>
     public class RecoManager : TaskManager
     {
@@ -32,6 +38,8 @@ namespace norvaLin.Services.Reconstruction.Reco
         private uint m_ProcessedImages;
         private Dictionary<string, string> m_OutPaths = new Dictionary<string, string>();
         private TaskVolume m_Volume;
+        private List<IProjectionPlugin> m_Projections = new List<IProjectionPlugin>();
+        private List<string> m_ProjectionParameters = new List<string>();
 
         public RecoManager()
         {
@@ -78,6 +86,12 @@ namespace norvaLin.Services.Reconstruction.Reco
                 m_Corrections.Add((ICorrectionPlugin)CreatePlugin(correction.SelectSingleNode("Name").InnerText, typeof(ICorrectionPlugin)));
                 XmlNode correctionParams = correction.SelectSingleNode("CorrectionPluginParams");
                 m_CorrectionParameters.Add(correctionParams == null ? "<CorrectionPluginParams/>" : correctionParams.OuterXml);
+            }
+
+            foreach (XmlNode projection in root.SelectNodes("Projection/ProjectionPlugin"))
+            {
+                m_Projections.Add((IProjectionPlugin)CreatePlugin(projection.SelectSingleNode("Name").InnerText, typeof(IProjectionPlugin)));
+                m_ProjectionParameters.Add(projection.OuterXml);
             }
 
             XmlNode section = root.SelectSingleNode("FBP");
@@ -165,7 +179,34 @@ namespace norvaLin.Services.Reconstruction.Reco
             m_OutPaths[m_Processor.Name] = m_Processor.Params.DestinationPath;
             m_Volume = m_Processor.GetTaskVolume() as TaskVolume;
             if (m_Volume != null)
+            {
                 WriteVolume(m_Volume, m_Processor.Params.DestinationPath);
+                RunProjections();
+            }
+        }
+
+        private void RunProjections()
+        {
+            for (int i = 0; i < m_Projections.Count; i++)
+            {
+                IProjectionPlugin projection = m_Projections[i];
+                Status.ProgressDescription = "Projection " + projection.Name;
+                string folder = Path.Combine(m_Params.DestinationPath, m_Params.ScanID + "_" + projection.Name);
+                ProjectionParams parameters = new ProjectionParams();
+                parameters.InheritFrom(m_Params);
+                parameters.DestinationPath = folder;
+                parameters.FBPParams = (FBPLibParams)m_Processor.Params;
+                projection.ProjectionParams = parameters;
+                projection.Initialize(m_ProjectionParameters[i]);
+                projection.ProcessVolume(m_Volume);
+                string resultXml;
+                TaskImage image = projection.Finish(out resultXml);
+                Directory.CreateDirectory(folder);
+                string file = Path.Combine(folder, m_Params.ScanID + "_" + projection.Name);
+                new IMGImageFile(image.SizeX, image.SizeY).Write(file + ".img", image.Data);
+                File.WriteAllText(file + ".xml", resultXml);
+                m_OutPaths[projection.Name] = folder;
+            }
         }
 
         private static unsafe void WriteVolume(TaskVolume volume, string folder)
@@ -204,6 +245,10 @@ namespace norvaLin.Services.Reconstruction.Reco
             if (m_Processor != null)
                 m_Processor.Release();
             m_Processor = null;
+            foreach (IProjectionPlugin projection in m_Projections)
+                projection.Release();
+            m_Projections.Clear();
+            m_ProjectionParameters.Clear();
             if (m_Volume != null)
                 m_Volume.Dispose();
             m_Volume = null;
@@ -220,9 +265,25 @@ namespace norvaLin.Services.Reconstruction.Reco
                 m_Images.Clear();
         }
 
+        /// <summary>
+        /// Drops the projection plug-ins that the updated job no longer names.
+        /// </summary>
         public override void UpdateInputParams(string parameters)
         {
-            TaskLogger.Info("Input parameters updated: " + parameters);
+            XmlDocument job = new XmlDocument();
+            job.LoadXml(parameters);
+            List<string> names = new List<string>();
+            foreach (XmlNode name in job.SelectNodes("//Projection/ProjectionPlugin/Name"))
+                names.Add(name.InnerText);
+            for (int i = m_Projections.Count - 1; i >= 0; i--)
+            {
+                if (names.Contains(m_Projections[i].Name))
+                    continue;
+                TaskLogger.Info("Projection " + m_Projections[i].Name + " released.");
+                m_Projections[i].Release();
+                m_Projections.RemoveAt(i);
+                m_ProjectionParameters.RemoveAt(i);
+            }
         }
 
         public override void GetPlugInOutPaths(ref IDictionary<string, string> plugInOutPaths)

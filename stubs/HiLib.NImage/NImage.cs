@@ -21,6 +21,30 @@ namespace HiLib.NImage
     }
 
     /// <summary>
+    /// An image as the projection controllers see a volume: the same layout as the slice image o.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public unsafe struct hiImage
+    {
+        public ushort** Slices;
+        public int SizeX;
+        public int SizeY;
+        public int SizeZ;
+        public int OwnsSlices;
+    }
+
+    /// <summary>
+    /// A projection controller's result: Width x Height 12-bit pixels, row by row.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public unsafe struct ResultImage
+    {
+        public ushort* Data;
+        public int Width;
+        public int Height;
+    }
+
+    /// <summary>
     /// The module functions of the C++/CLI assembly: allocation, the volume's constructor and
     /// its delete.
     /// </summary>
