@@ -152,8 +152,9 @@ namespace norvaLin.Services.Calibration.Shading
             // adjust index to get indices starting at zero
             imageIn.Index = imageIn.Index - m_PreDCImageCount;
 
-            // handling of post DC images (if any), mark them as special data for calibration
-            if (imageIn.Index > m_XrayImageCount)
+            // handling of post DC images (if any), mark them as special data for calibration; the
+            // X-ray images have indices 0 to m_XrayImageCount - 1
+            if (imageIn.Index >= m_XrayImageCount)
             {
                 imageIn.Index = -imageIn.Index;
             }

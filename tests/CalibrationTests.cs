@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using HiLib.Calibration;
+using norvaLin.Services.IO;
+using norvaLin.Services.Reconstruction.CBReco;
+using Xunit;
+
+namespace Evvovik.Tests
+{
+    public class CalibrationTests : IClassFixture<RecoServer>, IDisposable
+    {
+        private const int W = 64, H = 48, PreDark = 5, PostDark = 5;
+        private readonly string m_Container = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + "/";
+
+        public CalibrationTests(RecoServer server)
+        {
+            Directory.CreateDirectory(m_Container);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_Container, true);
+        }
+
+        private static double Offset(int x, int y) { return 100 + (x + y) % 5 * 20; }
+        private static double Signal(int x, int y) { return 1500 * (0.8 + 0.4 * x / W); }
+
+        /// <summary>
+        /// A shading scan of a flat sensor (the stand-in's Hamamatsu type): dark images before and
+        /// after the exposed ones, with noise.
+        /// </summary>
+        private string[] WriteShadingScan(string sessionId, int count)
+        {
+            Random random = new Random(7);
+            string raw = Path.Combine(m_Container, sessionId + "_raw");
+            Directory.CreateDirectory(raw);
+            return Enumerable.Range(1, count).Select(n =>
+            {
+                bool dark = n <= PreDark || n > count - PostDark;
+                IMGImageFile image = new IMGImageFile(W, H);
+                image.CBTag.PartImageNo = (ushort)n;
+                image.CBTag.NoOfPartImages = (ushort)count;
+                image.CBTag.NoOfPreDarkPartImages = PreDark;
+                image.CBTag.NoOfPostDarkPartImages = PostDark;
+                image.CBTag.SensorType = 9;
+                image.CBTag.PixelSize = 12;
+                ushort[] data = new ushort[W * H];
+                for (int y = 0; y < H; y++)
+                    for (int x = 0; x < W; x++)
+                        data[y * W + x] = (ushort)(Offset(x, y) + (dark ? 0 : Signal(x, y)) + random.Next(-25, 26));
+                string file = Path.Combine(raw, sessionId + "_" + n.ToString("D3") + ".img");
+                image.Write(file, data);
+                return file;
+            }).ToArray();
+        }
+
+        private static string Service(string container, string sessionId, int count, string plugin)
+        {
+            return "<COMMAND><SERVICE><ScanData><PROPERTIES><PROPERTY name=\"NGSESSIONID\" value=\"" + sessionId + "\"/>"
+                + "<PROPERTY name=\"NGNOPARTIMG\" value=\"" + count + "\"/></PROPERTIES></ScanData>"
+                + "<Calibration><CalibrationParams/><CalibrationPlugin><Name>" + plugin + "</Name><CalibrationPluginParams/></CalibrationPlugin></Calibration>"
+                + "</SERVICE><DATACONTAINER fullpath=\"" + container + "\"/></COMMAND>";
+        }
+
+        /// <summary>The service job's final status.</summary>
+        private TaskStatus Run(string sessionId, string[] files, string plugin)
+        {
+            CBReco client = RecoServer.Connect();
+            try
+            {
+                client.Initialize(Service(m_Container, sessionId, files.Length, plugin));
+                client.Start();
+                for (int i = 0; i < files.Length; i++)
+                    client.NextImage(new TaskImage(files[i], 0, 0, i).GetXmlString());
+                return RecoServer.WaitForState(client, TaskState.cCompleted);
+            }
+            finally
+            {
+                client.Release();
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void ShadingCalibrationWritesTheMatrixTheCorrectionReads()
+        {
+            File.Delete(ReconstructionTests.CalibrationPath + "Shading.bin");
+            TaskStatus status = Run("5101", WriteShadingScan("5101", 200), "ShadingCalib");
+
+            Assert.Null(status.Error);
+            XmlDocument result = new XmlDocument();
+            result.LoadXml(status.Result);
+            Assert.Equal("1", result.SelectSingleNode("//Quality").InnerText);
+            Assert.True(File.Exists(Path.Combine(ReconstructionTests.CalibrationPath, "ShadingResult.xml")));
+            ShadingMatrix matrix = new ShadingMatrix();
+            Assert.True(matrix.Load(ReconstructionTests.CalibrationPath + "Shading.bin", W, H));
+            Assert.InRange(matrix.Offset[3 * W + 7], Offset(7, 3) - 8, Offset(7, 3) + 8);
+            Assert.InRange(matrix.Gain[0] / matrix.Gain[W - 1], 1.4, 1.6);
+        }
+
+        [Fact]
+        public void ShadingCalibrationWithTooFewImagesHasQualityZero()
+        {
+            TaskStatus status = Run("5102", WriteShadingScan("5102", 20), "ShadingCalib");
+
+            XmlDocument result = new XmlDocument();
+            result.LoadXml(status.Result);
+            Assert.Equal("0", result.SelectSingleNode("//Quality").InnerText);
+        }
+    }
+}
