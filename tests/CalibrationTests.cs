@@ -67,10 +67,15 @@ namespace Evvovik.Tests
         /// <summary>The service job's final status.</summary>
         private TaskStatus Run(string sessionId, string[] files, string plugin)
         {
+            return RunWith(sessionId, files, plugin, "");
+        }
+
+        private TaskStatus RunWith(string sessionId, string[] files, string plugin, string pluginParams)
+        {
             CBReco client = RecoServer.Connect();
             try
             {
-                client.Initialize(Service(m_Container, sessionId, files.Length, plugin));
+                client.Initialize(Service(m_Container, sessionId, files.Length, plugin).Replace("<CalibrationPluginParams/>", "<CalibrationPluginParams>" + pluginParams + "</CalibrationPluginParams>"));
                 client.Start();
                 for (int i = 0; i < files.Length; i++)
                     client.NextImage(new TaskImage(files[i], 0, 0, i).GetXmlString());
@@ -108,6 +113,58 @@ namespace Evvovik.Tests
             XmlDocument result = new XmlDocument();
             result.LoadXml(status.Result);
             Assert.Equal("0", result.SelectSingleNode("//Quality").InnerText);
+        }
+    
+        /// <summary>
+        /// Images of the grid phantom: dots every 10 pixels, moved by 1.5 px in x plus 0.8 px
+        /// times the distance from the centre over half the width in y.
+        /// </summary>
+        private string[] WriteGridScan(string sessionId, int count)
+        {
+            const int size = 256;
+            string raw = Path.Combine(m_Container, sessionId + "_raw");
+            Directory.CreateDirectory(raw);
+            return Enumerable.Range(1, count).Select(n =>
+            {
+                IMGImageFile image = new IMGImageFile(size, size);
+                image.CBTag.PartImageNo = (ushort)n;
+                image.CBTag.NoOfPartImages = (ushort)count;
+                image.CBTag.PixelSize = 12;
+                double[] data = Enumerable.Repeat(200.0, size * size).ToArray();
+                double c = (size - 1) / 2.0;
+                for (double nv = c - 120; nv <= c + 121; nv += 10)
+                    for (double nu = c - 120; nu <= c + 121; nu += 10)
+                    {
+                        double u = nu + 1.5, v = nv + 0.8 * (nu - c) / (size / 2.0);
+                        for (int y = (int)v - 3; y <= (int)v + 3; y++)
+                            for (int x = (int)u - 3; x <= (int)u + 3; x++)
+                                if (x >= 0 && y >= 0 && x < size && y < size)
+                                    data[y * size + x] += 2800 * Math.Exp(-((x - u) * (x - u) + (y - v) * (y - v)) / 2.0);
+                    }
+                string file = Path.Combine(raw, sessionId + "_" + n.ToString("D3") + ".img");
+                image.Write(file, data.Select(d => (ushort)Math.Min(4095, d)).ToArray());
+                return file;
+            }).ToArray();
+        }
+
+        [Fact]
+        public void DistortionCalibrationFitsTheGridAndWritesTheDistortionFile()
+        {
+            File.Delete(ReconstructionTests.CalibrationPath + "Distorsion.bin");
+            string job = "DistorsionCalib";
+            TaskStatus status = RunWith("5201", WriteGridScan("5201", 3), job, "<HistoThreshold>1000</HistoThreshold><GridSize>10</GridSize><PolyDegree>1</PolyDegree>");
+
+            Assert.Null(status.Error);
+            XmlDocument result = new XmlDocument();
+            result.LoadXml(status.Result);
+            Assert.Equal("1", result.SelectSingleNode("//Quality").InnerText);
+            Assert.Equal("625", result.SelectSingleNode("//QualityParams/DistorsionQuality_NET/iMatchedPoints").InnerText);
+            DistorsionCorrection fitted = new DistorsionCorrection();
+            fitted.Load(ReconstructionTests.CalibrationPath + "Distorsion.bin");
+            double dx, dy;
+            fitted.Displacement(255, 127.5, out dx, out dy);
+            Assert.InRange(dx, 1.4, 1.6);
+            Assert.InRange(dy, 0.7, 0.9);
         }
     }
 }

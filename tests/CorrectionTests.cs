@@ -73,9 +73,9 @@ namespace Evvovik.Tests
         {
             // displacement: 2.5 px right, 1.5 px up and a gentle tilt across the image
             double[] cx = { 2.5, 0.4, 0, 0, 0, 0 }, cy = { -1.5, 0, 0, 0.3, 0, 0 };
-            DistorsionCorrection.WriteFile(m_Dir + "Distorsion.Bin", W, H, 2, cx, cy);
+            DistorsionCorrection.WriteFile(m_Dir + "Distorsion.bin", W, H, 2, cx, cy);
             DistorsionCorrection model = new DistorsionCorrection();
-            model.Load(m_Dir + "Distorsion.Bin");
+            model.Load(m_Dir + "Distorsion.bin");
             Func<double, double, double> grid = (x, y) => 1000 + 500 * Math.Cos(x * Math.PI / 8) * Math.Cos(y * Math.PI / 8);
             // the distorted picture: what the sensor shows at (u, v) lies at (u, v) - displacement
             norvaLin.Services.Threading.TaskImage raw = Image(W, H, (u, v) =>
@@ -111,7 +111,7 @@ namespace Evvovik.Tests
         {
             int w = NGScanServer.ScanGeometry.Width, h = NGScanServer.ScanGeometry.Height;
             ShadingMatrix.WriteMatrix(m_Dir + "Shading.bin", w, h, new float[w * h], Enumerable.Repeat(1f, w * h).ToArray(), new byte[w * h]);
-            DistorsionCorrection.WriteFile(ReconstructionTests.CalibrationPath + "Distorsion.Bin", w, h, 1, new double[3], new double[3]);
+            DistorsionCorrection.WriteFile(ReconstructionTests.CalibrationPath + "Distorsion.bin", w, h, 1, new double[3], new double[3]);
             ReconstructionTests.WriteGeometricCalibration(3);
             ReconstructionTests reconstruction = new ReconstructionTests(null);
             string sessionId;
@@ -130,7 +130,7 @@ namespace Evvovik.Tests
         public void CorrectionWithoutItsCalibrationFileFailsWithTaskError()
         {
             int w = NGScanServer.ScanGeometry.Width, h = NGScanServer.ScanGeometry.Height;
-            DistorsionCorrection.WriteFile(ReconstructionTests.CalibrationPath + "Distorsion.Bin", w, h, 1, new double[3], new double[3]);
+            DistorsionCorrection.WriteFile(ReconstructionTests.CalibrationPath + "Distorsion.bin", w, h, 1, new double[3], new double[3]);
             ReconstructionTests reconstruction = new ReconstructionTests(null);
             string sessionId;
             norvaLin.Services.Reconstruction.CBReco.TaskStatus status = reconstruction.Reconstruct(out sessionId, 1, Corrections(m_Dir + "NoShading.bin"));

@@ -49,7 +49,7 @@ public class CorrectionDistorsionParams
     private bool m_ImageOutAxisVertical;
 
     /// <summary>
-    /// When left empty, the plugin falls back to Distorsion.Bin inside the calibration path during
+    /// When left empty, the plugin falls back to Distorsion.bin inside the calibration path during
     /// initialization.
     /// </summary>
     private string m_DistorsionParamsFilename;

@@ -12,7 +12,7 @@ public class CorrectionDistorsionPlugin : norvaLin.Services.Correction.ICorrecti
 {
     private const int BORDER = 12;
     private const ushort THRESHOLD_DIFF = 80;
-    private const string DISTORSION_PARAMETERS_NAME = "Distorsion.Bin";
+    private const string DISTORSION_PARAMETERS_NAME = "Distorsion.bin";
 
     private DistorsionCorrectionWrapper m_CorrectionWrapper;
     private string m_Name = "Distorsion";
