@@ -166,5 +166,30 @@ namespace Evvovik.Tests
             Assert.InRange(dx, 1.4, 1.6);
             Assert.InRange(dy, 0.7, 0.9);
         }
+    
+        [Fact]
+        public void GeometricCalibrationOfAScanWritesTheMatricesOfItsSequence()
+        {
+            File.Delete(ReconstructionTests.CalibrationPath + "geo05.bin");
+            string sessionId;
+            string[] files = ReconstructionTests.Scan(m_Container, out sessionId, 200);
+            TaskStatus status = Run(sessionId, files, "GeometricCalib");
+
+            Assert.Null(status.Error);
+            XmlDocument result = new XmlDocument();
+            result.LoadXml(status.Result);
+            Assert.Equal("1", result.SelectSingleNode("//Quality").InnerText);
+            Assert.Equal("200", result.SelectSingleNode("//NumValidMatrices").InnerText);
+            GeometricParametersIO io = new GeometricParametersIO();
+            Assert.True(io.LoadFromFile(ReconstructionTests.CalibrationPath + "geo05.bin"));
+            Assert.Equal(200, io.GetNumMatrices());
+            double[] expected = NGScanServer.ScanGeometry.Matrix(NGScanServer.ScanGeometry.Angle(50, 200)), actual = io.GetMatrix(50);
+            for (int i = 0; i < 12; i++)
+                Assert.InRange(actual[i], expected[i] - 1e-6, expected[i] + 1e-6);
+            Assert.InRange(io.GetStartTimeStamp(), 1 - 30.5 - 1e-6, 1 - 30.5 + 1e-6);
+            double[] centre = new double[3];
+            Assert.True(io.CalcCenter(centre));
+            Assert.InRange(centre[0], -1e-6, 1e-6);
+        }
     }
 }

@@ -54,15 +54,15 @@ namespace Evvovik.Tests
         }
 
         /// <summary>The device stand-in's scan: session id and raw files.</summary>
-        public static string[] Scan(string container, out string sessionId)
+        public static string[] Scan(string container, out string sessionId, int projections = Projections)
         {
-            string exam = ScanServerTests.Exam(container, Projections);
+            string exam = ScanServerTests.Exam(container, projections);
             new CBScanServerClass().SendCmd(ref exam, "");
             XmlDocument reply = new XmlDocument();
             reply.LoadXml(exam);
             sessionId = ((XmlElement)reply.SelectSingleNode("//PROPERTY[@name='NGSESSIONID']")).GetAttribute("value");
             string folder = Path.Combine(container, sessionId + "_raw");
-            for (int i = 0; i < 300 && (!Directory.Exists(folder) || Directory.GetFiles(folder, "*.img").Length < Projections); i++)
+            for (int i = 0; i < 600 && (!Directory.Exists(folder) || Directory.GetFiles(folder, "*.img").Length < projections); i++)
                 Thread.Sleep(50);
             Thread.Sleep(100);
             string[] files = Directory.GetFiles(folder, "*.img");

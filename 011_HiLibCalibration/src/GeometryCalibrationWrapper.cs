@@ -2,8 +2,6 @@ using System;
 using norvaLin.Services.Calibration;
 using SECalibParamsGeometric.Lib;
 using norvaLin.Services.IO;
-using RawImageUtils;
-using ImageMetaData;
 
 
 namespace HiLib.Calibration

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using norvaLin.Services.Reconstruction.FBP;
-using norvaLin.Services.IO.ImgHandler;
+using norvaLin.Services.IO.IMGHandler;
 using norvaLin.Services.Threading;
 using System.Xml.Serialization;
 using norvaLin.Utilities.Logging;
@@ -9,8 +9,6 @@ using System.Xml;
 using System.IO;
 using System.Reflection;
 using HiLib.Calibration;
-using norvaLin.Services.Calibration.Interop.ICALUtils;
-using HiLib.Calibration.Interop;
 
 namespace norvaLin.Services.Calibration.Geometric
 {

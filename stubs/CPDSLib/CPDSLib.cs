@@ -1,0 +1,15 @@
+// Stand-in for the maker's phantom detection library (PDS), which cannot be had: the calibration
+// state GeometryCalibrationWrapper reads, with the angular offset of the phantom it finds.
+namespace SECalibParamsGeometric.Lib
+{
+    public class CalibResult
+    {
+        /// <summary>Angular offset of the phantom (detector pixels).</summary>
+        public float fAngOffset;
+    }
+
+    public class CPDSLib
+    {
+        public CalibResult Calib = new CalibResult();
+    }
+}
