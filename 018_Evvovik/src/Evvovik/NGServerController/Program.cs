@@ -1,0 +1,12 @@
+using System;
+using System.Windows.Forms;
+
+namespace Evvovik.NGServerController {
+    static class Program {
+        [STAThread]
+        static void Main(string[] args) {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
+        }
+    }
+}
