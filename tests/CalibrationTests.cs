@@ -72,20 +72,8 @@ namespace Evvovik.Tests
 
         private TaskStatus RunWith(string sessionId, string[] files, string plugin, string pluginParams)
         {
-            CBReco client = RecoServer.Connect();
-            try
-            {
-                client.Initialize(Service(m_Container, sessionId, files.Length, plugin).Replace("<CalibrationPluginParams/>", "<CalibrationPluginParams>" + pluginParams + "</CalibrationPluginParams>"));
-                client.Start();
-                for (int i = 0; i < files.Length; i++)
-                    client.NextImage(new TaskImage(files[i], 0, 0, i).GetXmlString());
-                return RecoServer.WaitForState(client, TaskState.cCompleted);
-            }
-            finally
-            {
-                client.Release();
-                client.Disconnect();
-            }
+            return RecoServer.Run(Service(m_Container, sessionId, files.Length, plugin)
+                .Replace("<CalibrationPluginParams/>", "<CalibrationPluginParams>" + pluginParams + "</CalibrationPluginParams>"), files);
         }
 
         [Fact]

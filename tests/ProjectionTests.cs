@@ -50,27 +50,7 @@ namespace Evvovik.Tests
         {
             string sessionId;
             string[] files = ReconstructionTests.Scan(m_Container, out sessionId);
-            CBReco client = RecoServer.Connect();
-            try
-            {
-                client.Initialize(Exam(sessionId));
-                client.Start();
-                for (int i = 0; i < files.Length; i++)
-                {
-                    if (i == files.Length - 1)
-                        foreach (string command in commands)
-                            client.Command(command);
-                    client.NextImage(new TaskImage(files[i], 0, 0, i).GetXmlString());
-                }
-                TaskStatus status = RecoServer.WaitForState(client, TaskState.cCompleted);
-                Assert.Null(status.Error);
-                client.Status.ToString();
-            }
-            finally
-            {
-                client.Release();
-                client.Disconnect();
-            }
+            Assert.Null(RecoServer.Run(Exam(sessionId), files, commands).Error);
             return sessionId;
         }
 

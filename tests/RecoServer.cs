@@ -64,6 +64,33 @@ namespace Evvovik.Tests
                 + "<DATACONTAINER fullpath=\"" + container + "\"/></COMMAND>";
         }
 
+        /// <summary>
+        /// Runs a job as RECOSERVER does: Initialize, Start, NextImage for each raw file (the
+        /// commands go to the server before the last one), then waits for the end; the final status.
+        /// </summary>
+        public static TaskStatus Run(string job, string[] files, params string[] commands)
+        {
+            CBReco client = Connect();
+            try
+            {
+                client.Initialize(job);
+                client.Start();
+                for (int i = 0; i < files.Length; i++)
+                {
+                    if (i == files.Length - 1)
+                        foreach (string command in commands)
+                            client.Command(command);
+                    client.NextImage(new TaskImage(files[i], 0, 0, i).GetXmlString());
+                }
+                return WaitForState(client, TaskState.cCompleted);
+            }
+            finally
+            {
+                client.Release();
+                client.Disconnect();
+            }
+        }
+
         public static TaskStatus WaitForState(CBReco client, TaskState state)
         {
             TaskStatus status = TaskStatus.FromXml(client.Status);

@@ -84,20 +84,7 @@ namespace Evvovik.Tests
         public TaskStatus Reconstruct(out string sessionId, int images = Projections, string correction = null)
         {
             string[] files = Scan(m_Container, out sessionId).Take(images).ToArray();
-            CBReco client = RecoServer.Connect();
-            try
-            {
-                client.Initialize(RecoServer.Exam(m_Container, sessionId, Projections, correction, Volume()));
-                client.Start();
-                for (int i = 0; i < files.Length; i++)
-                    client.NextImage(new norvaLin.Services.Reconstruction.CBReco.TaskImage(files[i], 0, 0, i).GetXmlString());
-                return RecoServer.WaitForState(client, TaskState.cCompleted);
-            }
-            finally
-            {
-                client.Release();
-                client.Disconnect();
-            }
+            return RecoServer.Run(RecoServer.Exam(m_Container, sessionId, Projections, correction, Volume()), files);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace norvaLin.Services.Reconstruction.FBP
     /// </summary>
     public class FBPLibSlicing
     {
-        public enum Orientation { XY, ZY, ZX };
+        public enum Orientation { XY, ZY, ZX, axi = XY, Axial = XY, sag = ZY, cor = ZX };
 
         /// <summary>
         /// Keyed by slice position; each buffer gathers the contributions of every projection

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using System.Drawing;
-using norvaLin.Services.Service.QualityCheckCommonParams;
 
 
 namespace norvaLin.Services.Service.QualityCheck

@@ -3,7 +3,6 @@ using System.Xml;
 using System.IO;
 using norvaLin.Services.Reconstruction.FBP;
 using norvaLin.Services.Threading;
-using norvaLin.Services.Service.QualityCheckCommonParams;
 using norvaLin.Services.Correction.Shading;
 using norvaLin.Utilities.Logging;
 using norvaLin.Services.IO;
