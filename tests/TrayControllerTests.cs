@@ -34,18 +34,13 @@ namespace Evvovik.Tests
             }
         }
 
-        private static ServiceControllerStatus Status(object controller)
-        {
-            Call(controller, "Refresh");
-            return (ServiceControllerStatus)controller.GetType().GetProperty("Status").GetValue(controller);
-        }
-
         [Fact]
         public void ServersStartAndStopThroughTheServiceController()
         {
             object control = Controller("Evvovik Control Server"), reco = Controller("CBRecoService");
-            Assert.Equal(ServiceControllerStatus.Stopped, Status(control));
-            Assert.Equal(ServiceControllerStatus.Stopped, Status(reco));
+            // servers of earlier tests may still be ending
+            Call(control, "WaitForStatus", ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
+            Call(reco, "WaitForStatus", ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
 
             Call(control, "Start");
             Call(reco, "Start");
