@@ -18,7 +18,6 @@ namespace HiLib.Calibration
         private List<double[]> m_Spheres = new List<double[]>();
         private double[] m_TimeStamps;
         private double[] m_Contrast;
-        private int m_ImagesProcessed;
 
         public void Init(CalibrationParams calibrationParams, CalibrationGeometricParams geometricParams, uint calibId, uint sequenceId, string pdsModel)
         {
@@ -30,7 +29,6 @@ namespace HiLib.Calibration
             m_FlipImage = geometricParams.FlipImage;
             m_TimeStamps = new double[m_ImageCount];
             m_Contrast = new double[m_ImageCount];
-            m_ImagesProcessed = 0;
             foreach (string line in pdsModel.Split('\n'))
             {
                 string[] words = line.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
@@ -84,8 +82,6 @@ namespace HiLib.Calibration
                 contrast = Math.Min(contrast, (border - data[v * m_ImageWidth + u]) / Math.Max(border, 1));
             }
             m_Contrast[index] = contrast;
-            m_ImagesProcessed++;
-            m_pPDSLib.Calib.fAngOffset = 0;
         }
 
         /// <summary>

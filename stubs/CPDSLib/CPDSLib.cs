@@ -1,5 +1,5 @@
 // Stand-in for the maker's phantom detection library (PDS), which cannot be had: the calibration
-// state GeometryCalibrationWrapper reads, with the angular offset of the phantom it finds.
+// state GeometryCalibrationWrapper reads. Nothing is detected here, so the offset stays 0.
 namespace SECalibParamsGeometric.Lib
 {
     public class CalibResult
