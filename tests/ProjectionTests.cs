@@ -69,14 +69,19 @@ namespace Evvovik.Tests
             ushort[] ceph = Image(sessionId, "CephProjection", out file);
             int w = (int)file.Width, h = (int)file.Height;
             Assert.True(ceph[h / 2 * w + w / 2] > ceph[2 * w + 2] + 50, "the lateral view through the sphere " + ceph[h / 2 * w + w / 2] + " " + ceph[2 * w + 2]);
+            XmlDocument parameters = new XmlDocument();
+            parameters.Load(Path.Combine(m_Container, sessionId + "_CephProjection", sessionId + "_CephProjection.xml"));
+            Assert.NotEqual("0", parameters.SelectSingleNode("//VoxelSizeX").InnerText);
             ushort[] mip = Image(sessionId, "FBPProjAddin", out file);
             Assert.True(mip.Max() > 1300, "MIP " + mip.Max());
             ushort[] panorama = Image(sessionId, "PanoramaProjection", out file);
-            Assert.True(panorama.Max() > panorama.Min() + 300, "panorama " + panorama.Max() + " " + panorama.Min());
+            int padded = (int)file.Width;
             ushort[] tdi = Image(sessionId, "TDIPanoramaProjection", out file);
             w = (int)file.Width;
             h = (int)file.Height;
             Assert.True(tdi[h / 2 * w + w - 2] > tdi[h / 2 * w + 1] + 300, "the arch ends in the sphere at x = 16 mm: " + string.Join(",", Enumerable.Range(0, w).Select(c => tdi[h / 2 * w + c])));
+            // the panorama (padded on the right to a multiple of 4) ends there too
+            Assert.True(panorama[h / 2 * padded + w - 2] > panorama[h / 2 * padded + 1] + 300, "panorama: " + string.Join(",", Enumerable.Range(0, padded).Select(c => panorama[h / 2 * padded + c])));
 
             XmlDocument exam = new XmlDocument();
             exam.Load(Path.Combine(m_Container, sessionId + ".xml"));

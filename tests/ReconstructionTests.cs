@@ -134,11 +134,14 @@ namespace Evvovik.Tests
             string sessionId;
             string[] files = Scan(m_Container, out sessionId);
             FBPLibParams parameters = new FBPLibParams();
-            parameters.VolSizeX = parameters.VolSizeY = parameters.VolSizeZ = Size;
+            parameters.VolSizeX = 60;
+            parameters.VolSizeY = 52;
+            parameters.VolSizeZ = 44;
+            parameters.VoxelSizeX = parameters.VoxelSizeY = parameters.VoxelSizeZ = 1;
             parameters.CalibrationPath = CalibrationPath;
             FBPLibSlicing slicing = new FBPLibSlicing();
-            int column = 0;
-            slicing.Initialize(parameters, new[] { 32 }, new[] { 32 }, new[] { 32 });
+            // the slices cross in the voxel (38, 26, 22) at (8.5, 0.5, 0.5) mm, in the sphere
+            slicing.Initialize(parameters, new[] { 38 }, new[] { 26 }, new[] { 22 });
             foreach (string file in files)
             {
                 norvaLin.Services.Threading.TaskImage image = new norvaLin.Services.Threading.TaskImage(file, 0, 0, -1);
@@ -146,16 +149,18 @@ namespace Evvovik.Tests
                 slicing.ProcessImage(image);
             }
             slicing.ProcessSlices();
-            column = SphereColumn(slicing.Params.VoxelSizeX);
 
-            ushort[] axial = slicing.GetSlice(32, FBPLibSlicing.Orientation.XY).Data;
-            ushort[] coronal = slicing.GetSlice(32, FBPLibSlicing.Orientation.ZX).Data;
-            ushort[] sagittal = slicing.GetSlice(32, FBPLibSlicing.Orientation.ZY).Data;
+            norvaLin.Services.Threading.TaskImage axial = slicing.GetSlice(22, FBPLibSlicing.Orientation.XY);
+            norvaLin.Services.Threading.TaskImage coronal = slicing.GetSlice(26, FBPLibSlicing.Orientation.ZX);
+            norvaLin.Services.Threading.TaskImage sagittal = slicing.GetSlice(38, FBPLibSlicing.Orientation.ZY);
             slicing.Release();
 
-            Assert.True(axial[32 * Size + column] > 1300 && axial[32 * Size + (Size - 1 - column)] < 800);
-            Assert.True(coronal[32 * Size + column] > 1300 && coronal[5 * Size + column] < 800);
-            Assert.True(sagittal[32 * Size + 32] > 1300 && sagittal[32 * Size + 3] < 800, "the plane x = 0 cuts the sphere");
+            Assert.Equal(new uint[] { 60, 52, 60, 44, 52, 44 }, new[] { axial.SizeX, axial.SizeY, coronal.SizeX, coronal.SizeY, sagittal.SizeX, sagittal.SizeY });
+            Assert.True(axial.Data[26 * 60 + 38] > 1300 && axial.Data[26 * 60 + 21] < 800, "sphere and air at x = -8.5 mm");
+            Assert.True(coronal.Data[3 * 60 + 38] < 800 && sagittal.Data[22 * 52 + 3] < 800, "air at z = -18.5 and y = -22.5 mm");
+            // the coronal row z = 22 is the axial row y = 26, the sagittal row z = 22 the axial column x = 38
+            Assert.Equal(Enumerable.Range(0, 60).Select(x => axial.Data[26 * 60 + x]), coronal.Data.Skip(22 * 60).Take(60));
+            Assert.Equal(Enumerable.Range(0, 52).Select(y => axial.Data[y * 60 + 38]), sagittal.Data.Skip(22 * 52).Take(52));
         }
     }
 }

@@ -131,6 +131,8 @@ namespace norvaLin.DataController
             m_Properties.ProjSizeX = engine.ProjSizeX;
             m_Properties.ProjSizeY = engine.ProjSizeY;
             m_Properties.Flipped = engine.Flipped;
+            m_Properties.VoxelSizeX = engine.PixelX;
+            m_Properties.VoxelSizeZ = engine.PixelZ;
             return GenericSerializer<CephProperties>.GetXmlString(m_Properties, "CephParams");
         }
 
@@ -269,6 +271,8 @@ namespace norvaLin.DataController
             engine.ThicknessScale = properties.ThicknessScale > 0 ? properties.ThicknessScale : 1;
             engine.PixelPerMeterX = properties.PixelPerMeterX;
             engine.PixelPerMeterY = properties.PixelPerMeterY;
+            engine.PixelX = properties.VoxelSizeX;
+            engine.PixelZ = properties.VoxelSizeZ;
             return properties;
         }
 
@@ -276,6 +280,8 @@ namespace norvaLin.DataController
         {
             properties.ProjSizeX = engine.ProjSizeX;
             properties.ProjSizeY = engine.ProjSizeY;
+            properties.VoxelSizeX = engine.PixelX;
+            properties.VoxelSizeZ = engine.PixelZ;
             return GenericSerializer<PanoramaProperties>.GetXmlString(properties, "PanoramaParams");
         }
     }

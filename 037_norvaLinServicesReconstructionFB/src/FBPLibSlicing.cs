@@ -254,8 +254,10 @@ namespace norvaLin.Services.Reconstruction.FBP
                 throw new Exception(message + e.Message);
             }
 
-            // The output image is always sized X by Y, whatever the orientation.
-            TaskImage return_slice = new TaskImage((uint)m_Params.VolSizeX, (uint)m_Params.VolSizeY, index);
+            // Axial slices are X by Y, sagittal ones Y by Z and coronal ones X by Z.
+            uint width = (uint)(orientation == Orientation.ZY ? m_Params.VolSizeY : m_Params.VolSizeX);
+            uint height = (uint)(orientation == Orientation.XY ? m_Params.VolSizeY : m_Params.VolSizeZ);
+            TaskImage return_slice = new TaskImage(width, height, index);
             m_FBPLib.FloatToNormedSlice(volSlice, return_slice.Data);
 
             return return_slice;

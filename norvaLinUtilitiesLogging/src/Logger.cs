@@ -84,11 +84,12 @@ namespace norvaLin.Utilities.Logging
         }
 
         /// <summary>
-        /// Stops the log going to the console.
+        /// Stops the log going to the console (RemoveAllAppender may have done so already).
         /// </summary>
         public void DetachConsoleRedirector()
         {
-            s_Hierarchy.Root.RemoveAppender(s_ConsoleAppender);
+            if (s_Hierarchy.Root.Appenders.Contains(s_ConsoleAppender))
+                s_Hierarchy.Root.RemoveAppender(s_ConsoleAppender);
         }
     }
 }

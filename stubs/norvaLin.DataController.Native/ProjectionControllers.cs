@@ -3,7 +3,8 @@
 // the viewing direction, on a plane through the inspection point. Panorama: the volume sampled
 // along the dental arch (a half circle about the arch centre, turned by the angle) and averaged
 // across the arch over the slab thickness; TDI panorama the same with a three times thicker,
-// triangle-weighted slab. Results are 12-bit images.
+// triangle-weighted slab; the plain panorama is drawn mirrored, as its caller flips it and the TDI
+// caller does not. Results are 12-bit images.
 using System;
 using System.Runtime.InteropServices;
 using HiLib.NImage;
@@ -49,6 +50,8 @@ namespace norvaLin.DataController
     {
         public hiImage* Volume;
         public double VoxelX, VoxelY, VoxelZ;
+        /// <summary>The result's pixel size (mm): as given, then as the last Compute used it.</summary>
+        public double PixelX, PixelZ;
         private ResultImage* m_Result;
 
         /// <summary>Trilinear sample at a world point (mm, origin at the volume centre); 0 outside.</summary>
@@ -102,7 +105,6 @@ namespace norvaLin.DataController
     {
         public double[] Inspection = new double[3], Normal = { 1, 0, 0 }, Up = { 0, 0, 1 };
         public int ProjSizeX, ProjSizeY;
-        public double PixelX, PixelZ;
         public bool Flipped;
 
         /// <summary>Turns the viewing direction and the up vector about z, then about y.</summary>
@@ -135,6 +137,8 @@ namespace norvaLin.DataController
             int w = ProjSizeX > 0 ? ProjSizeX : (int)(extent / px), h = ProjSizeY > 0 ? ProjSizeY : (int)(extent / pz);
             ProjSizeX = w;
             ProjSizeY = h;
+            PixelX = px;
+            PixelZ = pz;
             double[] result = new double[w * h];
             int steps = (int)(extent / step);
             for (int r = 0; r < h; r++)
@@ -175,7 +179,8 @@ namespace norvaLin.DataController
         /// <summary>
         /// The arch: half a circle of radius 0.35 x the volume's extent about (PositionX,
         /// PositionY), turned by Angle (degrees); columns follow the arch, rows the height; each
-        /// pixel averages the slab of 10 mm x ThicknessScale across the arch.
+        /// pixel averages the slab of 10 mm x ThicknessScale across the arch. The plain panorama's
+        /// columns run the other way, so that both end alike after its caller's flip.
         /// </summary>
         public void Compute()
         {
@@ -184,12 +189,14 @@ namespace norvaLin.DataController
             int w = (int)(Math.PI * radius / perX), h = (int)(Volume->SizeZ * VoxelZ / perZ);
             ProjSizeX = w;
             ProjSizeY = h;
+            PixelX = perX;
+            PixelZ = perZ;
             double thickness = 10 * ThicknessScale * (Tdi ? 3 : 1), turn = Angle * Math.PI / 180;
             int layers = Math.Max(1, (int)(thickness / step));
             double[] result = new double[w * h];
             for (int c = 0; c < w; c++)
             {
-                double phi = Math.PI + Math.PI * (c + 0.5) / w + turn;
+                double phi = Math.PI + Math.PI * ((Tdi ? c : w - 1 - c) + 0.5) / w + turn;
                 double nx = Math.Cos(phi), ny = Math.Sin(phi);
                 for (int r = 0; r < h; r++)
                 {
