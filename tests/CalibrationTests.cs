@@ -26,10 +26,12 @@ namespace Evvovik.Tests
 
         private static double Offset(int x, int y) { return 100 + (x + y) % 5 * 20; }
         private static double Signal(int x, int y) { return 1500 * (0.8 + 0.4 * x / W); }
+        /// <summary>Pixels without signal: two single ones and a 2 x 2 cluster.</summary>
+        private static readonly int[] Dead = { 15 * W + 15, 20 * W + 30, 20 * W + 31, 21 * W + 30, 21 * W + 31, 30 * W + 45 };
 
         /// <summary>
         /// A shading scan of a flat sensor (the stand-in's Hamamatsu type): dark images before and
-        /// after the exposed ones, with noise.
+        /// after the exposed ones, with noise and dead pixels.
         /// </summary>
         private string[] WriteShadingScan(string sessionId, int count)
         {
@@ -49,7 +51,7 @@ namespace Evvovik.Tests
                 ushort[] data = new ushort[W * H];
                 for (int y = 0; y < H; y++)
                     for (int x = 0; x < W; x++)
-                        data[y * W + x] = (ushort)(Offset(x, y) + (dark ? 0 : Signal(x, y)) + random.Next(-25, 26));
+                        data[y * W + x] = (ushort)(Offset(x, y) + (dark || Dead.Contains(y * W + x) ? 0 : Signal(x, y)) + random.Next(-25, 26));
                 string file = Path.Combine(raw, sessionId + "_" + n.ToString("D3") + ".img");
                 image.Write(file, data);
                 return file;
@@ -86,11 +88,14 @@ namespace Evvovik.Tests
             XmlDocument result = new XmlDocument();
             result.LoadXml(status.Result);
             Assert.Equal("1", result.SelectSingleNode("//Quality").InnerText);
+            // the corrected images are flat but for the noise: the dead pixels are filled
+            Assert.InRange(result.SelectNodes("//Variance/float").Cast<XmlNode>().Max(n => double.Parse(n.InnerText, System.Globalization.CultureInfo.InvariantCulture)), 50, 400);
             Assert.True(File.Exists(Path.Combine(ReconstructionTests.CalibrationPath, "ShadingResult.xml")));
             ShadingMatrix matrix = new ShadingMatrix();
             Assert.True(matrix.Load(ReconstructionTests.CalibrationPath + "Shading.bin", W, H));
             Assert.InRange(matrix.Offset[3 * W + 7], Offset(7, 3) - 8, Offset(7, 3) + 8);
             Assert.InRange(matrix.Gain[0] / matrix.Gain[W - 1], 1.4, 1.6);
+            Assert.Equal(Dead, Enumerable.Range(0, W * H).Where(i => matrix.Blemish[i] != 0));
         }
 
         [Fact]
@@ -155,12 +160,30 @@ namespace Evvovik.Tests
             Assert.InRange(dy, 0.7, 0.9);
         }
     
+        /// <summary>
+        /// Rewrites the images with their pixels moved by (du, dv), as a detector moved by that
+        /// much sees them, or, with phantom false, as flat images of the unattenuated intensity.
+        /// </summary>
+        private static void MoveDetector(string[] files, int du, int dv, bool phantom = true)
+        {
+            const int w = NGScanServer.ScanGeometry.Width, h = NGScanServer.ScanGeometry.Height;
+            foreach (string file in files)
+            {
+                IMGImageFile image = new IMGImageFile();
+                ushort[] data = image.Read(file);
+                image.Write(file, Enumerable.Range(0, w * h).Select(i => phantom
+                    ? data[Math.Max(0, Math.Min(h - 1, i / w - dv)) * w + Math.Max(0, Math.Min(w - 1, i % w - du))]
+                    : (ushort)NGScanServer.ScanGeometry.UnattenuatedIntensity).ToArray());
+            }
+        }
+
         [Fact]
-        public void GeometricCalibrationOfAScanWritesTheMatricesOfItsSequence()
+        public void GeometricCalibrationFindsTheMovedDetectorAndWritesTheMatricesOfItsSequence()
         {
             File.Delete(ReconstructionTests.CalibrationPath + "geo05.bin");
             string sessionId;
             string[] files = ReconstructionTests.Scan(m_Container, out sessionId, 200);
+            MoveDetector(files, 7, -3);
             TaskStatus status = Run(sessionId, files, "GeometricCalib");
 
             Assert.Null(status.Error);
@@ -171,13 +194,21 @@ namespace Evvovik.Tests
             GeometricParametersIO io = new GeometricParametersIO();
             Assert.True(io.LoadFromFile(ReconstructionTests.CalibrationPath + "geo05.bin"));
             Assert.Equal(200, io.GetNumMatrices());
-            double[] expected = NGScanServer.ScanGeometry.Matrix(NGScanServer.ScanGeometry.Angle(50, 200)), actual = io.GetMatrix(50);
-            for (int i = 0; i < 12; i++)
-                Assert.InRange(actual[i], expected[i] - 1e-6, expected[i] + 1e-6);
+            double[] actual = io.GetMatrix(50);
+            // the principal point (the isocentre's projection) moved from (47.5, 47.5)
+            Assert.InRange(actual[3] / actual[11], 54.4, 54.6);
+            Assert.InRange(actual[7] / actual[11], 44.4, 44.6);
             Assert.InRange(io.GetStartTimeStamp(), 1 - 30.5 - 1e-6, 1 - 30.5 + 1e-6);
             double[] centre = new double[3];
             Assert.True(io.CalcCenter(centre));
             Assert.InRange(centre[0], -1e-6, 1e-6);
+
+            // without the phantom nothing is valid and the file stays
+            byte[] written = File.ReadAllBytes(ReconstructionTests.CalibrationPath + "geo05.bin");
+            MoveDetector(files = files.Take(10).ToArray(), 0, 0, false);
+            result.LoadXml(Run(sessionId, files, "GeometricCalib").Result);
+            Assert.Equal("0", result.SelectSingleNode("//NumValidMatrices").InnerText);
+            Assert.Equal(written, File.ReadAllBytes(ReconstructionTests.CalibrationPath + "geo05.bin"));
         }
     }
 }

@@ -1,9 +1,10 @@
 // Stand-in for the maker's native calibration library (HiLib.Calibration, C++), which cannot be
 // had: the shading calibration. Dark images (negative index) and bright images are averaged per
-// pixel; offset = mean dark, gain = (mean of all bright - dark) / (bright - dark) of the pixel;
-// a pixel whose bright signal differs from the mean of its 5 x 5 surrounding by more than the
-// contrast threshold (ratio) is a blemish, unless nearer to the border than the minimum distance.
-// The matrix is written in the layout ShadingMatrix reads.
+// pixel; offset = mean dark; a pixel whose bright signal differs from the median of its 5 x 5
+// surrounding by more than the contrast threshold (ratio) is a blemish, unless nearer to the
+// border than the minimum distance; gain = (mean of the good pixels' bright - dark) / (bright -
+// dark) of the pixel, 1 for a blemish (the correction fills it). The matrix is written in the
+// layout ShadingMatrix reads.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -82,36 +83,35 @@ namespace HiLib.Calibration
                 offset[i] = Darks > 0 ? (float)(m_Dark[i] / Darks) : 0;
                 double bright = Brights > 0 ? m_Bright[i] / Brights : 0;
                 signal[i] = bright - offset[i];
-                mean += signal[i] / n;
                 if (Brights > 1)
                     variance += (m_BrightSquares[i] / Brights - bright * bright) / n;
             }
             averageVariance = (float)variance;
-            for (int i = 0; i < n; i++)
-                gain[i] = signal[i] > 0 ? (float)(mean / signal[i]) : 1f;
             blemishes = 0;
             for (int y = borderDistance; y < Height - borderDistance; y++)
                 for (int x = borderDistance; x < Width - borderDistance; x++)
                 {
-                    double around = 0;
-                    int count = 0;
+                    List<double> around = new List<double>();
                     for (int dy = -2; dy <= 2; dy++)
                         for (int dx = -2; dx <= 2; dx++)
                         {
                             int nx = x + dx, ny = y + dy;
                             if ((dx != 0 || dy != 0) && nx >= 0 && ny >= 0 && nx < Width && ny < Height)
-                            {
-                                around += signal[ny * Width + nx];
-                                count++;
-                            }
+                                around.Add(signal[ny * Width + nx]);
                         }
-                    double ratio = signal[y * Width + x] / Math.Max(around / count, 1e-6);
+                    around.Sort();
+                    double ratio = signal[y * Width + x] / Math.Max(around[around.Count / 2], 1e-6);
                     if (ratio > contrastThreshold || ratio < 1 / contrastThreshold)
                     {
                         blemish[y * Width + x] = 1;
                         blemishes++;
                     }
                 }
+            for (int i = 0; i < n; i++)
+                if (blemish[i] == 0)
+                    mean += signal[i] / (n - blemishes);
+            for (int i = 0; i < n; i++)
+                gain[i] = signal[i] > 0 && blemish[i] == 0 ? (float)(mean / signal[i]) : 1f;
             clusters = largest = 0;
             bool[] seen = new bool[n];
             for (int start = 0; start < n; start++)

@@ -77,7 +77,7 @@ namespace HiLib.Calibration
 
         /// <summary>
         /// In place: (I - offset) x gain, plus the DC value when given, clipped to [0, cutoff];
-        /// blemish pixels, when corrected, take the mean of their good neighbours. Returns the
+        /// blemish pixels, when corrected, take the mean of their nearest good pixels. Returns the
         /// mean and variance of the result.
         /// </summary>
         public void Correct(ushort[] data, double dcValue, bool correctBlemishes, int cutoff, out float mean, out float variance)
@@ -93,17 +93,23 @@ namespace HiLib.Calibration
                         if (Blemish[y * Width + x] == 0)
                             continue;
                         double sum = 0;
-                        int count = 0;
-                        for (int dy = -1; dy <= 1; dy++)
-                            for (int dx = -1; dx <= 1; dx++)
-                            {
-                                int nx = x + dx, ny = y + dy;
-                                if (nx >= 0 && ny >= 0 && nx < Width && ny < Height && Blemish[ny * Width + nx] == 0)
+                        int count = 0, nearest = int.MaxValue;
+                        // ring r (|dx| or |dy| = r) holds pixels at distances r to r * sqrt(2)
+                        for (int r = 1; r < Math.Max(Width, Height) && nearest >= r * r; r++)
+                            for (int dy = -r; dy <= r; dy++)
+                                for (int dx = -r; dx <= r; dx += Math.Abs(dy) == r ? 1 : 2 * r)
                                 {
+                                    int nx = x + dx, ny = y + dy, distance = dx * dx + dy * dy;
+                                    if (nx < 0 || ny < 0 || nx >= Width || ny >= Height || Blemish[ny * Width + nx] != 0 || distance > nearest)
+                                        continue;
+                                    if (distance < nearest)
+                                    {
+                                        nearest = distance;
+                                        sum = count = 0;
+                                    }
                                     sum += result[ny * Width + nx];
                                     count++;
                                 }
-                            }
                         if (count > 0)
                             result[y * Width + x] = sum / count;
                     }
