@@ -8,7 +8,8 @@ namespace Evvovik.NGImagingServer
 {
     /// <summary>
     /// Restarts the reconstruction server after a scan, as the settings say it is run (Recopath,
-    /// Recoapplication, Recoprocess), and has RECOSERVER connect to it anew.
+    /// Recoapplication, Recoprocess), and has RECOSERVER connect to it anew. RECOSERVER is told
+    /// first, so that none of its calls waits on the old server when it goes.
     /// </summary>
     public class Watchdog
     {
@@ -34,6 +35,12 @@ namespace Evvovik.NGImagingServer
             string strPath = ConfigurationManager.AppSettings.Get("Recopath");
             string strApplication = ConfigurationManager.AppSettings.Get("Recoapplication");
             string strProcess = ConfigurationManager.AppSettings.Get("Recoprocess");
+            INGService reco = ServicePluginManager.getInstance("Services").FindService("RECOSERVER");
+            if (reco != null)
+            {
+                reco.SendMsg(new ServiceMsg(ServiceMsg.Event.cShutdown, "").Serialize());
+                System.Threading.Thread.Sleep(500);
+            }
             try
             {
                 foreach (Process process in Process.GetProcesses())
@@ -53,9 +60,6 @@ namespace Evvovik.NGImagingServer
             {
                 reporter.Error("Could not restart the reconstruction server: " + e.Message);
             }
-            INGService reco = ServicePluginManager.getInstance("Services").FindService("RECOSERVER");
-            if (reco != null)
-                reco.SendMsg(new ServiceMsg(ServiceMsg.Event.cShutdown, "").Serialize());
         }
 
         /// <summary>
