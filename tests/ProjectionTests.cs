@@ -11,7 +11,8 @@ namespace Evvovik.Tests
     public class ProjectionTests : IClassFixture<RecoServer>, IDisposable
     {
         private static readonly string[] Plugins = { "CephProjection", "FBPProjAddin", "PanoramaProjection", "TDIPanoramaProjection" };
-        private readonly string m_Container = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + "/";
+        // a data container given without a trailing separator
+        private readonly string m_Container = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
         public ProjectionTests(RecoServer server)
         {

@@ -109,12 +109,18 @@ namespace Evvovik.Tests
             XmlDocument answer = new XmlDocument();
             answer.LoadXml(m_Client.Command("<COMMAND><CMD name=\"copylogfiles\" value=\"2\"/><DATACONTAINER fullpath=\"" + m_Container + "\"/></COMMAND>"));
             Assert.Equal("OK", answer.DocumentElement.GetAttribute("value"));
+            // a second copy into the same folder overwrites the first
+            answer.LoadXml(m_Client.Command("<COMMAND><CMD name=\"copylogfiles\" value=\"2\"/><DATACONTAINER fullpath=\"" + m_Container + "\"/></COMMAND>"));
+            Assert.Equal("OK", answer.DocumentElement.GetAttribute("value"));
             string copied = Path.Combine(m_Container, "CBRecoServerLog", DateTime.Today.ToString("yyyyMMdd"));
             Assert.True(File.Exists(Path.Combine(copied, "CBRecoServer.log")), copied);
 
             answer.LoadXml(m_Client.Command("<COMMAND><CMD name=\"nosuchcommand\"/></COMMAND>"));
             Assert.Equal("FAILED", answer.DocumentElement.GetAttribute("value"));
             Assert.Contains("nosuchcommand", answer.SelectSingleNode("//MESSAGE").InnerText);
+            answer.LoadXml(m_Client.Command("<COMMAND><CMD value=\"2\"/></COMMAND>"));
+            Assert.Equal("FAILED", answer.DocumentElement.GetAttribute("value"));
+            Assert.Contains("'name'", answer.SelectSingleNode("//MESSAGE").InnerText);
         }
 
         [Fact]

@@ -134,12 +134,15 @@ namespace Evvovik.Tests
             string sessionId;
             string[] files = Scan(m_Container, out sessionId);
             FBPLibParams parameters = new FBPLibParams();
+            FBPLibSlicing slicing = new FBPLibSlicing();
+            // a re-initialise leaves no slice buffers of the earlier size behind
+            parameters.VolSizeX = parameters.VolSizeY = parameters.VolSizeZ = 8;
+            slicing.Initialize(parameters, new[] { 38 }, new[] { 26 }, new[] { 22 });
             parameters.VolSizeX = 60;
             parameters.VolSizeY = 52;
             parameters.VolSizeZ = 44;
             parameters.VoxelSizeX = parameters.VoxelSizeY = parameters.VoxelSizeZ = 1;
             parameters.CalibrationPath = CalibrationPath;
-            FBPLibSlicing slicing = new FBPLibSlicing();
             // the slices cross in the voxel (38, 26, 22) at (8.5, 0.5, 0.5) mm, in the sphere
             slicing.Initialize(parameters, new[] { 38 }, new[] { 26 }, new[] { 22 });
             foreach (string file in files)

@@ -51,6 +51,8 @@ namespace norvaLin.Services.Reconstruction.CBReco
             {
                 try
                 {
+                    // A reconnect closes the earlier connection first.
+                    ResetTCPClient();
                     m_Client = new TcpClient(host, port);
                     // These one-second socket timeouts bound single blocking reads and writes; the
                     // overall reply wait is governed separately by ServerTimeout.
@@ -103,7 +105,10 @@ namespace norvaLin.Services.Reconstruction.CBReco
                 Listen("Disconnect", (string)null);
                 // delay
                 Thread.Sleep(100);
-                ResetTCPClient();
+                lock (m_ListenLock)
+                {
+                    ResetTCPClient();
+                }
             }
             catch (Exception exc)
             {

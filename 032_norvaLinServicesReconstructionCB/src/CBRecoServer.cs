@@ -13,6 +13,7 @@ using norvaLin.Services.Reconstruction.CBReco;
 using norvaLin.Services.Threading;
 using norvaLin.Utilities.Logging;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Remoting;
@@ -154,7 +155,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
                     else
                     {
                         XmlNodeList nodeList = projEl.SelectNodes(".//ProjectionPlugin");
-                        foreach (XmlNode node in nodeList)
+                        foreach (XmlNode node in new List<XmlNode>(nodeList.Cast<XmlNode>()))
                         {
                             projectionEl.AppendChild(node);
                         }
@@ -1105,7 +1106,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
 
         private string MakeRelativePath(string fromPath, string toPath)
         {
-            Uri fromUri = new Uri(fromPath);
+            Uri fromUri = new Uri(fromPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
             Uri toUri = new Uri(toPath);
             string relPath = fromUri.MakeRelativeUri(toUri).ToString();
             relPath = relPath.Replace("/", "\\");
@@ -1167,7 +1168,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
 
             XmlNodeList projectionList = originalCommandDoc.SelectNodes(".//COMPONENT[substring-before(@name,'_')='Projection']");
             bool Released = false;
-            foreach (XmlNode projectionComp in projectionList)
+            foreach (XmlNode projectionComp in new List<XmlNode>(projectionList.Cast<XmlNode>()))
             {
                 XmlNode projDataDescriptionNode = GetDataDescriptionNode(projectionComp.OwnerDocument, projectionComp, "Projection");
                 if (null != projDataDescriptionNode)
@@ -1466,15 +1467,19 @@ namespace norvaLin.Services.Reconstruction.CBReco
                 }
 
             }
-            catch (TaskException)
+            catch (TaskException e)
             {
+                ProcessException(e);
+                strStatusValue = "FAILED";
                 nResulterror = m_TaskManager.Status.Error.ErrorCode;
                 strErrorMsg =m_TaskManager.Status.Error.Message;
                 strStackTrace =m_TaskManager.Status.Error.StackTrace;
                 strSource =m_TaskManager.Status.Error.Source;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                ProcessException(e);
+                strStatusValue = "FAILED";
                 nResulterror = m_TaskManager.Status.Error.ErrorCode;
                 strErrorMsg =m_TaskManager.Status.Error.Message;
                 strStackTrace =m_TaskManager.Status.Error.StackTrace;

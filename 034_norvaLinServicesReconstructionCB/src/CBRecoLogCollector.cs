@@ -87,9 +87,8 @@ namespace norvaLin.Services.Reconstruction.CBReco
 
                 foreach (string file in files)
                 {
-                    // File.Copy does not overwrite, so a second run into the same destination
-                    // throws on the first existing file.
-                    System.IO.File.Copy(file, Path.Combine(destination_Directory, Path.GetFileName(file)));
+                    // A second run into the same destination overwrites the files copied before.
+                    System.IO.File.Copy(file, Path.Combine(destination_Directory, Path.GetFileName(file)), true);
                     count_files++;
                 }
 

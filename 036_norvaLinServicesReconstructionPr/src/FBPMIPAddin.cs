@@ -79,7 +79,7 @@ namespace norvaLin.Services.Reconstruction.Projection.Ceph
 
             bool isCephImage = true;
             // The second-to-last flag is !isCephImage, so it is always false here.
-            m_MIPWrapper.Compute(m_ProjParams.FBPParams.VoxelSizeX, m_ProjParams.FBPParams.VoxelSizeX, m_ProjParams.FBPParams.VoxelSizeZ,
+            m_MIPWrapper.Compute(m_ProjParams.FBPParams.VoxelSizeX, m_ProjParams.FBPParams.VoxelSizeY, m_ProjParams.FBPParams.VoxelSizeZ,
                 false, !isCephImage,true);
             int projWidth = 0;
             int projHeight = 0;

@@ -63,6 +63,9 @@ namespace norvaLin.Services.Reconstruction.FBP
             // Clearing the matrices makes the next ProcessImage reload and transform them, so a
             // re-initialise picks up a new transformation.
             m_Params.ProjectionMatrices = null;
+            xData.Clear();
+            yData.Clear();
+            zData.Clear();
 
             if (sagitalPos != null)
             {
@@ -74,7 +77,7 @@ namespace norvaLin.Services.Reconstruction.FBP
                     float[] slice = new float[size];
                     Array.Clear(slice, 0, slice.GetLength(0));
                     // A repeated position keeps its first buffer; positions from an earlier
-                    // Initialize also stay, since the dictionaries are never emptied.
+                    // Initialize are dropped above.
                     if (!xData.ContainsKey(sagitalPos[i]))
                     {
                         xData.Add(sagitalPos[i], slice);

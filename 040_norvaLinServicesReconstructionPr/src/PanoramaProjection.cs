@@ -78,9 +78,7 @@ namespace norvaLin.Services.Reconstruction.Projection.Panorama
                 throw new TaskException(taskError);
             }
 
-            // The Y voxel size argument is the X voxel size; the Y value from the parameters is
-            // not passed here.
-            m_PanWrapper.Compute(m_ProjParams.FBPParams.VoxelSizeX, m_ProjParams.FBPParams.VoxelSizeX, m_ProjParams.FBPParams.VoxelSizeZ, false);
+            m_PanWrapper.Compute(m_ProjParams.FBPParams.VoxelSizeX, m_ProjParams.FBPParams.VoxelSizeY, m_ProjParams.FBPParams.VoxelSizeZ, false);
 
             // getProjection
             int projSizeX = 0, projSizeY = 0;
@@ -89,13 +87,12 @@ namespace norvaLin.Services.Reconstruction.Projection.Panorama
             projection.SizeX = (uint)projSizeX;
             projection.SizeY = (uint)projSizeY;
 
-            // The output size recorded in the parameters is the unpadded projection size, taken
-            // before padding.
-            m_ProjParams.ImageOutSizeX = projection.SizeX;
-            m_ProjParams.ImageOutSizeY = projection.SizeY;
-
             projection = FlipImage(projection);
             projection = SizeDivBy4(projection);
+
+            // The output size recorded in the parameters is the padded size of the returned image.
+            m_ProjParams.ImageOutSizeX = projection.SizeX;
+            m_ProjParams.ImageOutSizeY = projection.SizeY;
 
             resultXml = m_PanWrapper.GetXMLFromProperties();
             // The wrapper's XML still holds the unpadded size, so the first matching size tag is

@@ -95,7 +95,7 @@ namespace norvaLin.Services.Reconstruction.Projection.Panorama
 
             m_Logger.Info("TDIPanoramaProjection Compute start\n");
 
-            m_PanWrapper.Compute(m_ProjParams.FBPParams.VoxelSizeX, m_ProjParams.FBPParams.VoxelSizeX, m_ProjParams.FBPParams.VoxelSizeZ, false);
+            m_PanWrapper.Compute(m_ProjParams.FBPParams.VoxelSizeX, m_ProjParams.FBPParams.VoxelSizeY, m_ProjParams.FBPParams.VoxelSizeZ, false);
             m_Logger.Info("TDIPanoramaProjection Compute end\n");
 
             int width = 0;
