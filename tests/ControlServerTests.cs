@@ -20,6 +20,37 @@ namespace Evvovik.Tests
             return ControlServer.Request(sessionId, address, "<COMMAND><STATUS/></COMMAND>");
         }
 
+        private class Worker : Evvovik.NGActiveObject.ActiveObject
+        {
+            public readonly System.Collections.Concurrent.BlockingCollection<int> Threads = new System.Collections.Concurrent.BlockingCollection<int>();
+
+            public override void HandleObject(object WorkItem)
+            {
+                Threads.Add(System.Threading.Thread.CurrentThread.ManagedThreadId);
+            }
+        }
+
+        [Fact]
+        public void ReporterQueueHandlesItemsAfterStartAndRestartOnOneWorker()
+        {
+            Worker queue = new Worker();
+            queue.WorkerTimeout = 100;
+            queue.Start();
+            queue.Add("first");
+            int worker, next;
+            Assert.True(queue.Threads.TryTake(out worker, 2000), "handled after Start");
+            // an idle worker is not taken for a stuck one
+            System.Threading.Thread.Sleep(400);
+            queue.Add("second");
+            Assert.True(queue.Threads.TryTake(out next, 2000));
+            Assert.Equal(worker, next);
+            queue.Stop();
+            queue.Start();
+            queue.Add("third");
+            Assert.True(queue.Threads.TryTake(out next, 2000), "handled after a restart");
+            queue.Stop();
+        }
+
         [Fact]
         public void SessionIsCreatedAndDeleted()
         {

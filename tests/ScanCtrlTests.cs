@@ -77,6 +77,16 @@ namespace Evvovik.Tests
         }
 
         [Fact]
+        public void CommandBeforeInitIsAnsweredServiceNotRunning()
+        {
+            Evvovik.NGImagingServer.Services.Interfaces.INGCmd cmd = new Evvovik.NGImagingServer.NG_CMD();
+            cmd.strXMLBody = "<COMMAND><STATUS/></COMMAND>";
+            new Evvovik.NGImagingServer.Services.CBScanCtrl().HandleCmd(ref cmd);
+
+            Assert.Contains("Service not running", cmd.strXMLBody);
+        }
+
+        [Fact]
         public void ExamRunsFromTheScanToTheVolumeAndTheNextExamWorksAfterTheRestart()
         {
             for (int exam = 0; exam < 2; exam++)

@@ -354,7 +354,8 @@ namespace Evvovik.NGImagingServer.Services
             m_Reporter.Information("Connected to CBRecoServer " + strRecoVersion);
 
             System.Text.StringBuilder infostring = new System.Text.StringBuilder();
-            infostring.AppendLine(m_strDescription);
+            // Only the first line: a reconnect replaces the server's version line.
+            infostring.AppendLine(m_strDescription.Split(new[] { Environment.NewLine }, StringSplitOptions.None)[0]);
             infostring.Append("CBRecoServer " + strRecoVersion);
             m_strDescription = infostring.ToString();
 
@@ -693,9 +694,12 @@ namespace Evvovik.NGImagingServer.Services
                 CBRECO.m_Reporter.Error(strErr.ToString());
                 CBRECO.m_Reporter.Information("Stopping...");
 
-                CBRECO.m_ProcessTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-                CBRECO.m_ProcessTimer.Dispose();
-                CBRECO.m_ProcessTimer = null;
+                if (CBRECO.m_ProcessTimer != null)
+                {
+                    CBRECO.m_ProcessTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                    CBRECO.m_ProcessTimer.Dispose();
+                    CBRECO.m_ProcessTimer = null;
+                }
 
                 CBRECO.m_Reporter.Information("...stopped.");
 
@@ -1377,7 +1381,7 @@ namespace Evvovik.NGImagingServer.Services
             }
             System.Xml.XmlElement attrib = (System.Xml.XmlElement)attribs.Item(0);
             m_strRawImgFullPath = attrib.GetAttribute("fullpath");
-            if (m_strRootPathAlias.Length > 0)
+            if (!string.IsNullOrEmpty(m_strRootPathAlias))
             {
                 // Replace root path with root path alias
                 m_strRawImgFullPath = m_strRawImgFullPath.Replace(m_strRootPath, m_strRootPathAlias);

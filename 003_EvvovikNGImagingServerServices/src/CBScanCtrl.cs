@@ -45,7 +45,9 @@ namespace Evvovik.NGImagingServer.Services
 				m_ServiceStatus.StateDescription = "Service not running";
 				m_ServiceStatus.Value = "FAILED";
 				m_ServiceStatus.UpdateStatus(ref strXMLCmd, "COMMAND");
-				m_Reporter.Error( m_ServiceStatus.Error.Message );
+				// Before Init there is no reporter.
+				if (m_Reporter != null)
+					m_Reporter.Error( m_ServiceStatus.Error.Message );
 				Cmd.strXMLBody = strXMLCmd;
 				return;
 			}
@@ -237,10 +239,9 @@ namespace Evvovik.NGImagingServer.Services
 			// The task must run the command returned by Init, not the raw request.
 			ScanCmd.strXMLCmd = strReply;
 			scantask.setCommand(ScanCmd);
-			scantask.RunAsynchTask();
-			// The watchdog starts after the task, so the first poll window begins once the scan is
-			// already running.
+			// The watchdog starts before the task, so a task that ends at once stops it.
 			StartWatchdog();
+			scantask.RunAsynchTask();
 
 			return strReply;
 		}

@@ -106,18 +106,20 @@ namespace Evvovik.NGImagingServer.Services
                 {
                     return;
                 }
-                // For a multicast delegate, Target is the last subscriber's object. If that is a
-                // Control, every handler runs on its UI thread; otherwise all run on this worker
-                // thread.
-                if (tmpPassed.Target is Control)
+                // Each handler whose object is a Control runs on its UI thread, every other one on
+                // this worker thread.
+                foreach (Passed handler in tmpPassed.GetInvocationList())
                 {
-                    Control c = tmpPassed.Target as Control;
-                    c.BeginInvoke(tmpPassed);
+                    if (handler.Target is Control)
+                    {
+                        Control c = handler.Target as Control;
+                        c.BeginInvoke(handler);
+                    }
+                    else
+                    {
+                        handler();
+                    }
                 }
-                else
-                {
-                    tmpPassed();
-                } 
             }
             else
             {
@@ -125,15 +127,18 @@ namespace Evvovik.NGImagingServer.Services
                 {
                     return;
                 }
-                if (tmpFailed.Target is Control)
+                foreach (Failed handler in tmpFailed.GetInvocationList())
                 {
-                    Control c = tmpFailed.Target as Control;
-                    c.BeginInvoke(tmpFailed);
+                    if (handler.Target is Control)
+                    {
+                        Control c = handler.Target as Control;
+                        c.BeginInvoke(handler);
+                    }
+                    else
+                    {
+                        handler();
+                    }
                 }
-                else
-                {
-                    tmpFailed();
-                } 
             }
         }
     }

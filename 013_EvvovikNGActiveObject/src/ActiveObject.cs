@@ -35,7 +35,8 @@ namespace Evvovik.NGActiveObject
 		public ActiveObject()
 		{
 			m_ObjectQueue = new Queue();
-			m_fStop = false;
+			// Not running until Start or Run creates the worker.
+			m_fStop = true;
 			m_strName = "ActiveObjectthread";
 			// Created disarmed (due time -1); DoWork arms it once per item, so it fires only when
 			// one item runs past the timeout.
@@ -61,7 +62,7 @@ namespace Evvovik.NGActiveObject
 				m_WorkEvent.Reset();
 				while (m_ObjectQueue.Count != 0)
 				{
-					object obj = new object();
+					object obj = null;
 					lock (m_ObjectQueue.SyncRoot)
 					{
 						try
@@ -79,11 +80,12 @@ namespace Evvovik.NGActiveObject
 						// m_nTimeout milliseconds.
 						m_WatchDogTimer.Change(m_nTimeout, -1);
 						HandleObject(obj);
+						m_WatchDogTimer.Change(-1, -1);
 					}
 
-					// Set by OperationFailed; leaving the inner loop lets this thread drop back to
-					// WaitOne instead of draining the queue alongside the replacement worker.
-					if (m_DoReset)
+					// Set by OperationFailed; leaving the inner loop lets the replaced thread drop back
+					// to WaitOne instead of draining the queue alongside the replacement worker.
+					if (m_DoReset && m_WorkerThread != Thread.CurrentThread)
 					{
 						m_DoReset = false;
 						break;
@@ -120,7 +122,7 @@ namespace Evvovik.NGActiveObject
 				m_WorkEvent.Set();
 				m_ObjectQueue.Clear();
 			}
-			// Disposed here and never recreated.
+			// Disposed here; Run creates it again.
 			if (m_WatchDogTimer != null)
 			{
 				m_WatchDogTimer.Dispose();
@@ -134,6 +136,8 @@ namespace Evvovik.NGActiveObject
 		/// </summary>
 		public void Run()
 		{
+			if (m_WatchDogTimer == null)
+				m_WatchDogTimer = new Timer(OperationFailed, this, -1, -1);
 			m_WorkerThread = new Thread(DoWork);
 			m_WorkerThread.Name = m_strName;
 			m_fStop = false;
