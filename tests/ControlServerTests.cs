@@ -52,6 +52,19 @@ namespace Evvovik.Tests
         }
 
         [Fact]
+        public void StatusKeepsAFailureCodeAndGoesIntoAStatusRoot()
+        {
+            Evvovik.NGImagingServer.Services.Interfaces.ServiceStatus status = new Evvovik.NGImagingServer.Services.Interfaces.ServiceStatus();
+            status.Name = "RECOSERVER";
+            status.Error.HResult = unchecked((int)0x80004005);
+            Assert.Contains("hex=\"80004005\"", status.Error.GetXmlString());
+
+            string reply = "<STATUS/>";
+            status.UpdateStatus(ref reply, "");
+            Assert.StartsWith("<STATUS><STATUS", reply);
+        }
+
+        [Fact]
         public void SessionIsCreatedAndDeleted()
         {
             INGISRemoteService service = m_Server.Connect();

@@ -58,6 +58,7 @@ namespace Evvovik.NGImagingServer
         #endregion
 
         ManualResetEvent m_manualEvent = new ManualResetEvent(false);
+        private int m_nCmdCount;
 
         public NGISRemoteSession(string strClientDescription)
             : base()
@@ -68,9 +69,8 @@ namespace Evvovik.NGImagingServer
 
             try
             {
-                // Convert.ToInt32 turns a missing key into 0, not 10; a bad value throws and
-                // leaves 10 seconds.
-                m_nTimeout = System.Convert.ToInt32(ConfigurationManager.AppSettings.Get("NGServerMaxTimeout"));
+                // A missing key keeps 10 seconds; a bad value throws and leaves 10 seconds too.
+                m_nTimeout = System.Convert.ToInt32(ConfigurationManager.AppSettings.Get("NGServerMaxTimeout") ?? "10");
                 m_strServerDescription = ConfigurationManager.AppSettings.Get("NGServerDescription");
             }
             catch
@@ -87,7 +87,7 @@ namespace Evvovik.NGImagingServer
             {
                 m_strReqServerIPAddress = strServerIPAddress;
 
-                m_nTimeout = System.Convert.ToInt32(ConfigurationManager.AppSettings.Get("NGServerMaxTimeout"));
+                m_nTimeout = System.Convert.ToInt32(ConfigurationManager.AppSettings.Get("NGServerMaxTimeout") ?? "10");
                 m_strServerDescription = ConfigurationManager.AppSettings.Get("NGServerDescription");
             }
             catch
@@ -118,11 +118,13 @@ namespace Evvovik.NGImagingServer
         public string SendCmd(string strXMLCmd)
         {
             m_strResult = "";
+            // A late callback of an earlier command is dropped once this one has started.
+            int nCmd = Interlocked.Increment(ref m_nCmdCount);
             // Reset before sending so a signal left over from an earlier command cannot end this
             // wait early.
             m_manualEvent.Reset();
 
-            if(!m_ImagingServer.SendCmd(ref strXMLCmd, new ImagingServer.OnCmdFinished(OnCmdFinishedCallback)))
+            if(!m_ImagingServer.SendCmd(ref strXMLCmd, delegate(string strResult) { if (nCmd == m_nCmdCount) OnCmdFinishedCallback(strResult); }))
             {
                 m_strResult = OnSendError(strXMLCmd);
                 return m_strResult;
@@ -132,8 +134,8 @@ namespace Evvovik.NGImagingServer
             bool TimedOut = m_manualEvent.WaitOne(new System.TimeSpan(0, 0, 0, m_nTimeout), false);
             if (!TimedOut)
             {
-                // A callback arriving after this point can still overwrite the result field, but
-                // this call already returns the timeout response.
+                // A callback arriving after this point can still overwrite the result field until
+                // the next command starts, but this call already returns the timeout response.
                 m_strResult = OnTimeout(strXMLCmd);
             }
             return m_strResult;

@@ -101,7 +101,7 @@ namespace Evvovik.NGServerService
 			string sIPAddress = "127.0.0.1";
 			try
 			{
-				iPort = Convert.ToInt32( ConfigurationSettings.AppSettings.Get( "NGServerIPPort" ) );
+				iPort = Convert.ToInt32( ConfigurationSettings.AppSettings.Get( "NGServerIPPort" ) ?? "8080" );
 			}
 			catch( Exception ex)
 			{

@@ -118,10 +118,10 @@ namespace Evvovik.NGImagingServer.Services.Interfaces
                 // A zero code is always written as 0, whatever the facility.
                 if (m_nHResult != 0)
                 {
-                    // Codes above 0xFFFF are taken to already hold a facility and are written
-                    // unchanged. For example, facility 18 with code 5 gives (18 << 16) + 5 =
-                    // 1179653, hex 00120005. Negative codes also take the shift path.
-                    if (m_nHResult > 0xffff)
+                    // Codes above 0xFFFF, and negative failure codes, are taken to already hold a
+                    // facility and are written unchanged. For example, facility 18 with code 5
+                    // gives (18 << 16) + 5 = 1179653, hex 00120005.
+                    if (m_nHResult > 0xffff || m_nHResult < 0)
                         nResult = m_nHResult;
                     else
 				        nResult = (m_nFacility << 16) + m_nHResult;

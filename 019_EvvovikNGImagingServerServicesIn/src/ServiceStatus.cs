@@ -560,9 +560,8 @@ namespace Evvovik.NGImagingServer.Services.Interfaces
 					return;
 
 				XmlNode NodePrev;
-				// With an empty parent path this searches for "/STATUS", which only finds a root
-				// element named STATUS.
-				NodePrev = doc.SelectSingleNode(strParentNode + "/STATUS");
+				// The first STATUS child of the parent, if any.
+				NodePrev = parent.SelectSingleNode("STATUS");
 				// lets put in a new status
 				XmlNode newStatus = AddElement("STATUS", this.GetInnerXmlString(), parent);
 				AddAttribute("value", m_strValue, newStatus);

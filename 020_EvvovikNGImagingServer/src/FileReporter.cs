@@ -46,7 +46,7 @@ namespace Evvovik.NGImagingServer
 				m_nLogDays = (uint) Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings.Get("ReporterLogDays"));
 				m_strFileName = m_strLogPath;
 				m_strFolderName = System.DateTime.Now.ToString("yyyyMMdd");
-				String strFolderPath = Path.GetFullPath(m_strFileName) + m_strFolderName + @"\";
+				String strFolderPath = Path.Combine(Path.GetFullPath(m_strFileName), m_strFolderName) + @"\";
 				if(!Directory.Exists(strFolderPath))
 					Directory.CreateDirectory(strFolderPath);
 				m_strFileName = strFolderPath + "NGServer.log";
@@ -128,12 +128,13 @@ namespace Evvovik.NGImagingServer
 				if(strNewFolderName.CompareTo(m_strFolderName) != 0)
 				{	// new folder, not yet created
 					m_swReportFile.Close();
-					m_strFolderName = strNewFolderName;
-					String strFolderPath = Path.GetFullPath(m_strLogPath) + m_strFolderName + @"\";
+					String strFolderPath = Path.Combine(Path.GetFullPath(m_strLogPath), strNewFolderName) + @"\";
 					if(!Directory.Exists(strFolderPath))
 						Directory.CreateDirectory(strFolderPath);
 					m_strFileName = strFolderPath + "NGServer.log";
 					m_swReportFile = File.AppendText(m_strFileName);
+					// Set once the new file is open, so a failed rollover is tried again.
+					m_strFolderName = strNewFolderName;
 					m_swReportFile.WriteLine("");
 					m_swReportFile.WriteLine("");
 					m_swReportFile.Flush();

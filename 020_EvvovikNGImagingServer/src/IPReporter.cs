@@ -57,7 +57,7 @@ namespace Evvovik.NGImagingServer
 			// read port for IP reporter from config file
 			try
 			{
-				m_nPort = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings.Get("ReporterWriteIPLogPort"));
+				m_nPort = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings.Get("ReporterWriteIPLogPort") ?? "8081");
 			}
 			catch
 			{
@@ -81,6 +81,8 @@ namespace Evvovik.NGImagingServer
 				try
 				{
 					m_fConnected = false;
+					m_Client.Shutdown(SocketShutdown.Both);
+					m_Client.Close();
 				}
 				catch
 				{

@@ -164,6 +164,9 @@ namespace Evvovik.NGServerController {
             try {
                 UpdateControls();
                 TimerCallback cb = new TimerCallback(OnRefreshTimedEvent);
+                // A repeated initialisation replaces the earlier timer.
+                if (m_RefreshTimer != null)
+                    m_RefreshTimer.Dispose();
                 m_RefreshTimer = new System.Threading.Timer(cb, this, 1000, 1000);
             }
             catch {
@@ -174,7 +177,7 @@ namespace Evvovik.NGServerController {
             }
 
             try {
-                m_nLogIPPort = Convert.ToInt32(ConfigurationSettings.AppSettings.Get("LogPort"));
+                m_nLogIPPort = Convert.ToInt32(ConfigurationSettings.AppSettings.Get("LogPort") ?? "8081");
                 if (m_strMachineName.Length == 0)
                     m_strLogIPAddr = "localhost";
                 else
@@ -206,6 +209,7 @@ namespace Evvovik.NGServerController {
                 return;
             }
 
+            m_IsConnectedToRemoteMachine = true;
             Report("Connected to " + strServerAddress);
             toolStripStatus.Text = "Connected to " + strServerAddress;
         }
@@ -221,6 +225,7 @@ namespace Evvovik.NGServerController {
                 Report("Could not disconnect remote computer");
             }
 
+            m_IsConnectedToRemoteMachine = false;
             toolStripStatus.Text = "";
         }
 
@@ -376,20 +381,26 @@ namespace Evvovik.NGServerController {
             MainForm form = (MainForm)state;
             form.m_RefreshTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-            form.m_NGServiceController.Refresh();
+            try {
+                form.m_NGServiceController.Refresh();
 
-            form.UpdateControls();
+                form.UpdateControls();
 
-            if ((form.m_NGServiceController.Status == ServiceControllerStatus.Running) && (form.m_LastServiceStatus != ServiceControllerStatus.Running)) {
-                form.UpdateLogCheckmark(CheckState.Checked);
-                form.Report("Evvovik Control Server service status: " + m_NGServiceController.Status);
+                if ((form.m_NGServiceController.Status == ServiceControllerStatus.Running) && (form.m_LastServiceStatus != ServiceControllerStatus.Running)) {
+                    form.UpdateLogCheckmark(CheckState.Checked);
+                    form.Report("Evvovik Control Server service status: " + m_NGServiceController.Status);
+                }
+
+                if ((form.m_NGServiceController.Status == ServiceControllerStatus.Stopped) && (form.m_LastServiceStatus != ServiceControllerStatus.Stopped)) {
+                    form.Report("Evvovik Control Server service status: " + m_NGServiceController.Status);
+                }
+
+                form.m_LastServiceStatus = form.m_NGServiceController.Status;
             }
-
-            if ((form.m_NGServiceController.Status == ServiceControllerStatus.Stopped) && (form.m_LastServiceStatus != ServiceControllerStatus.Stopped)) {
-                form.Report("Evvovik Control Server service status: " + m_NGServiceController.Status);
+            catch (Exception ex) {
+                // The service or its machine is not reachable now; the next tick tries again.
+                form.Report(ex.Message);
             }
-
-            form.m_LastServiceStatus = form.m_NGServiceController.Status;
 
             form.m_RefreshTimer.Change(1000, 1000);
         }
@@ -420,6 +431,13 @@ namespace Evvovik.NGServerController {
                 }
 
                 int recv = clientSocket.EndReceive(iar);
+                // Zero bytes: the control server closed the connection.
+                if (recv == 0) {
+                    clientSocket.Close();
+                    Report("Evvovik Control Server Socket has been closed");
+                    UpdateLogCheckmark(CheckState.Unchecked);
+                    return;
+                }
                 string receivedData = Encoding.ASCII.GetString(data, 0, recv);
 
                 if (receivedData.Length > 0)
