@@ -33,7 +33,7 @@ namespace Evvovik.Tests
         /// A shading scan of a flat sensor (the stand-in's Hamamatsu type): dark images before and
         /// after the exposed ones, with noise and dead pixels.
         /// </summary>
-        private string[] WriteShadingScan(string sessionId, int count)
+        private string[] WriteShadingScan(string sessionId, int count, ushort sensorType = 9)
         {
             Random random = new Random(7);
             string raw = Path.Combine(m_Container, sessionId + "_raw");
@@ -46,7 +46,9 @@ namespace Evvovik.Tests
                 image.CBTag.NoOfPartImages = (ushort)count;
                 image.CBTag.NoOfPreDarkPartImages = PreDark;
                 image.CBTag.NoOfPostDarkPartImages = PostDark;
-                image.CBTag.SensorType = 9;
+                image.CBTag.SensorType = sensorType;
+                // taken without the grey filter; the Hamamatsu sensor's images count as taken with it
+                image.CBTag.GreyFilterState = 0;
                 image.CBTag.PixelSize = 12;
                 ushort[] data = new ushort[W * H];
                 for (int y = 0; y < H; y++)
@@ -105,6 +107,10 @@ namespace Evvovik.Tests
 
             XmlDocument result = new XmlDocument();
             result.LoadXml(status.Result);
+            Assert.Equal("0", result.SelectSingleNode("//Quality").InnerText);
+
+            // another sensor's images without the grey filter give nothing to measure
+            result.LoadXml(Run("5103", WriteShadingScan("5103", 200, 0), "ShadingCalib").Result);
             Assert.Equal("0", result.SelectSingleNode("//Quality").InnerText);
         }
     

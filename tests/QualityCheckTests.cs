@@ -106,6 +106,12 @@ namespace Evvovik.Tests
             Assert.InRange(mtf, 0.1, 1.0);
             Assert.Equal("true", result.SelectSingleNode("//SNRparam/Passed").InnerText);
             Assert.NotEqual("0", result.SelectSingleNode("//ROI_MTF10/X").InnerText);
+
+            // without the low-contrast limits the other checks still run
+            result = Check(sessionId, files, "QualityCheck3D",
+                "<FBPLibParams><VolSizeX>48</VolSizeX><VolSizeY>48</VolSizeY><VolSizeZ>48</VolSizeZ></FBPLibParams>",
+                Rectangle("ROI_MTF10", 0, 0, 12, 4) + Limits("MTF10", 0.1, 0) + Rectangle("ROI_SNR", 0, 0, 6, 6) + Limits("SNRparam", 2, 1000) + "<CheckImageNo>-1</CheckImageNo>");
+            Assert.Equal("true", result.SelectSingleNode("//SNRparam/Passed").InnerText);
         }
     
         [Fact]

@@ -125,6 +125,9 @@ namespace norvaLin.Services.Calibration.Distorsion
         private void Initialize()
         {
             m_fProcessError = false;
+            // The first image initialises again; the wrapper made before is released.
+            if (m_CalibrationWrapper != null)
+                m_CalibrationWrapper.Dispose();
             m_CalibrationWrapper = new DistorsionCalibrationWrapper();
 
             uint pCount = m_Params.ImageInCount;

@@ -203,7 +203,9 @@ namespace norvaLin.Services.Calibration.Geometric
             if (Directory.Exists(m_Params.DestinationPath))
             {
                 /* Save out the sensor Calibration */
-                CalibrationSensorParams calibSensorResults = m_CalibrationWrapper.GetSensorCalibrationResults();
+                // Without any processed image there is no wrapper and so no sensor, diaphragm or
+                // shading2 result.
+                CalibrationSensorParams calibSensorResults = m_CalibrationWrapper == null ? null : m_CalibrationWrapper.GetSensorCalibrationResults();
                 // Each result set is optional, so a null result skips both its XML file and its
                 // binary file.
                 if (calibSensorResults != null)
@@ -216,7 +218,7 @@ namespace norvaLin.Services.Calibration.Geometric
                 }
 
                 /* Save out the diaphragm Calibration */
-                CalibrationDiaphragmParams calibDiaphragmResults = m_CalibrationWrapper.GetDiaphragmCalibrationResults();
+                CalibrationDiaphragmParams calibDiaphragmResults = m_CalibrationWrapper == null ? null : m_CalibrationWrapper.GetDiaphragmCalibrationResults();
                 if (calibDiaphragmResults != null)
                 {
                     GenericSerializer<CalibrationDiaphragmParams>.SaveXml(calibDiaphragmResults, System.IO.Path.Combine(m_Params.DestinationPath, DIAPHRAGM_PARAM_RESULT));
@@ -225,7 +227,7 @@ namespace norvaLin.Services.Calibration.Geometric
                 }
 
                 /* Save out the shading2 Calibration */
-                CalibrationShading2Params calibShading2Results = m_CalibrationWrapper.GetShading2CalibrationResults();
+                CalibrationShading2Params calibShading2Results = m_CalibrationWrapper == null ? null : m_CalibrationWrapper.GetShading2CalibrationResults();
                 if (calibShading2Results != null)
                 {
                     GenericSerializer<CalibrationShading2Params>.SaveXml(calibShading2Results, System.IO.Path.Combine(m_Params.DestinationPath, SHADING2_PARAM_RESULT));

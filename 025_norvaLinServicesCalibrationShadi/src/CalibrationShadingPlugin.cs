@@ -375,6 +375,10 @@ namespace norvaLin.Services.Calibration.Shading
                 float varMin = imageVar.Min;
                 float varMax = imageVar.Max;
 
+                // No measured image (the minimum is still above the maximum) gives no quality.
+                if (meanMin > meanMax)
+                    return 0;
+
                 // Each check is a hard reject. With CorrectionCutoff 1000, the smallest image mean
                 // must be at least 100 and the largest at most 1000. Variance must lie within
                 // 50..4000. The largest mean may be at most twice the smallest, and the largest

@@ -97,6 +97,8 @@ namespace norvaLin.Services.Service.QualityCheck
         /// </summary>
         private void Initialize()
         {
+            // An earlier check module and shading plugin are released first.
+            Release();
             m_QC = new HiLib.Services.QualityCheck2DWrapper();
             // Image sizes are cast from the task parameters to int for the native wrapper, and the
             // ROI is fixed at this point.
@@ -149,9 +151,9 @@ namespace norvaLin.Services.Service.QualityCheck
                     // is set up again here with the real dimensions instead of those from
                     // Initialize(string).
                     m_Params.InheritFromImage(imageIn);
-                    // Re-running Initialize creates a new check module and a new shading plugin
-                    // without releasing the ones made earlier. It also rewrites the result and
-                    // custom XML files.
+                    // Re-running Initialize releases the check module and shading plugin made
+                    // earlier and creates new ones. It also rewrites the result and custom XML
+                    // files.
                     Initialize();
 
                     m_QCParams.GWparam.SetResult(m_QC.CheckGW(

@@ -196,9 +196,8 @@ namespace norvaLin.Services.Service.QualityCheck
                 m_QCParams.ROI_SNR = rois.ROI_SNR;
             }
 
-            // Only LowContrast is null-checked here, and LowContrastStd is read inside; the line
-            // after the block also uses LowContrastStd without a check.
-            if(m_QCParams.LowContrast != null)
+            // The low-contrast check needs the limits of both LowContrast and LowContrastStd.
+            if(m_QCParams.LowContrast != null && m_QCParams.LowContrastStd != null)
             {
                 m_QCParams.LowContrast.SetResult(ld.CheckLowContrast(m_QCParams.LowContrast_ROI1, m_QCParams.LowContrast_ROI2,
                                                             m_QCParams.LowContrast.Reference, m_QCParams.LowContrast.LowerLimit,
@@ -207,7 +206,8 @@ namespace norvaLin.Services.Service.QualityCheck
             }
 
               // ld.CheckLowContrast() will automatically NOT check for LC error, because these only give information about the remaining noise on the image
-              m_QCParams.LowContrastStd.Passed = true;
+              if (m_QCParams.LowContrastStd != null)
+                  m_QCParams.LowContrastStd.Passed = true;
 
               if (m_QCParams.MTF10 != null)
               {
