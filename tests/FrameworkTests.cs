@@ -57,6 +57,42 @@ namespace Evvovik.Tests
         }
 
         [Fact]
+        public void ImgHeaderGivesTheIndexAndBitDepthBackWhenWrittenAgain()
+        {
+            // a header without a part number takes the image's index
+            string file = Path.Combine(m_Dir, "scan_009.img");
+            IMGImageFile unnumbered = new IMGImageFile(5, 3);
+            unnumbered.CBTag.PartImageNo = ushort.MaxValue;
+            unnumbered.Write(file, Ramp(15));
+            TaskImage image = new TaskImage(file, 0, 0, 4);
+            image.LoadImageFromDisc(ImageDiskFormat.Img);
+            image.DataFilename = Path.Combine(m_Dir, "copy_000.img");
+            image.WriteImageToDisc(ImageDiskFormat.Img);
+            TaskImage reloaded = new TaskImage(image.DataFilename, 0, 0, -1);
+            reloaded.LoadImageFromDisc(ImageDiskFormat.Img);
+            Assert.Equal(4, reloaded.Index);
+
+            // an image made by size writes 12-bit pixels
+            TaskImage slice = new TaskImage(5, 3, 0);
+            slice.DataFilename = Path.Combine(m_Dir, "slice_000.img");
+            slice.WriteImageToDisc(ImageDiskFormat.Img);
+            IMGImageFile read = new IMGImageFile();
+            read.Read(slice.DataFilename);
+            Assert.Equal(12, read.CBTag.PixelSize);
+        }
+
+        [Fact]
+        public void ReplaceChildLeavesOneCopyOfTheSerializedElement()
+        {
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<Job><TaskParams/><TaskParams/><TaskParams/><Other/></Job>");
+            GenericSerializer<TaskParams>.ReplaceChild(new TaskParams(), doc.DocumentElement);
+
+            Assert.Equal(1, doc.SelectNodes("/Job/TaskParams").Count);
+            Assert.NotNull(doc.SelectSingleNode("/Job/Other"));
+        }
+
+        [Fact]
         public void RawImageIsWrittenAndLoadedThroughTaskImage()
         {
             TaskImage image = new TaskImage(Path.Combine(m_Dir, "scan_002.raw"), 5, 3, 1);

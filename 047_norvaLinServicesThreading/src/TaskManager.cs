@@ -183,9 +183,10 @@ namespace norvaLin.Services.Threading
                     // Replaces the whole status and keeps only its Name, so an error or progress
                     // from the last run is dropped.
                     Status = new norvaLin.Services.Threading.TaskStatus(Status.Name);
+                    // Started before the worker runs, so a worker that ends at once leaves Ended.
+                    Status.State = TaskState.Started;
                     AsyncDelegate taskManagerDelegate = this.TaskManagerProcessThread;
                     taskManagerDelegate.BeginInvoke(this.TaskManagerProcessEnd, taskManagerDelegate);
-                    Status.State = TaskState.Started;
                     TaskLogger.Info("Task Started.");
                 }
 

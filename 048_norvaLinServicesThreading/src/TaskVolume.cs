@@ -43,7 +43,9 @@ namespace norvaLin.Services.Threading
 				throw;
 			}
 			// A null result still replaces the stored pointer, but the sizes keep their previous
-			// values.
+			// values. The volume set before is deleted.
+			if (m_pSliceImage3DUShort != null)
+				Module1.delete(m_pSliceImage3DUShort);
 			m_pSliceImage3DUShort = slice_image3d;
 			if (m_pSliceImage3DUShort == null)
 				return false;

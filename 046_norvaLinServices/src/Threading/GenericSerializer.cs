@@ -1,5 +1,6 @@
 using System;
 
+using System.Linq;
 using System.Xml;
 using System.IO;
 using System.Text;
@@ -47,9 +48,8 @@ namespace norvaLin.Services.Threading
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(GetXmlString(t));
 
-            // Removing children while looping over the live ChildNodes list can skip a sibling
-            // that directly follows a removed one.
-            foreach (XmlNode  child in xmlParent.ChildNodes)
+            // A copy of the ChildNodes list is looped over, so removing a child skips no sibling.
+            foreach (XmlNode  child in xmlParent.ChildNodes.Cast<XmlNode>().ToList())
             {
                 if (child.Name == xmlDoc.DocumentElement.Name)
                 {

@@ -82,7 +82,7 @@ namespace norvaLin.Services.Threading
 
       // An unknown or null name falls back to 0x0000FFFF, which becomes 0x0030FFFF once the prefix
       // is added.
-      if (!m_DictErrorCodes.TryGetValue(errorName, out m_ErrorCode))
+      if (errorName == null || !m_DictErrorCodes.TryGetValue(errorName, out m_ErrorCode))
       {
         m_ErrorCode = 0x0000FFFF;
       }

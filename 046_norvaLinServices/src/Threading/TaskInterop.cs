@@ -543,6 +543,7 @@ namespace norvaLin.Services.Threading
             m_UID = System.Guid.NewGuid().ToString();
             Index = index;
             m_DataFilename = String.Empty;
+            m_BitDepth = 12;
             ReSize(sizeX, sizeY, true);
         }
 
@@ -608,11 +609,11 @@ namespace norvaLin.Services.Threading
             {
                 CBInfoData = ( ( IMGImageFile )imageFile ).CBTag;
                 CBCorrectionInfo = ( ( IMGImageFile )imageFile ).CBCorrectionInfo;
-                // 65535 marks a header without a part number. The image's own index is stored
-                // as-is (not +1), and fixed acquisition values are filled in.
+                // 65535 marks a header without a part number. The image's own index is stored as
+                // the 1-based part number, and fixed acquisition values are filled in.
                 if (CBInfoData.PartImageNo == 65535)
                 {
-                    CBInfoData.PartImageNo = (ushort)Index;
+                    CBInfoData.PartImageNo = (ushort)(Index + 1);
                     CBInfoData.GreyFilterState = 1;
                     CBInfoData.PixelSize = 16;
                     CBInfoData.SequenceID = 50005;
