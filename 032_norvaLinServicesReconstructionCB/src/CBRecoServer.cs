@@ -155,7 +155,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
                     else
                     {
                         XmlNodeList nodeList = projEl.SelectNodes(".//ProjectionPlugin");
-                        foreach (XmlNode node in new List<XmlNode>(nodeList.Cast<XmlNode>()))
+                        foreach (XmlNode node in nodeList.Cast<XmlNode>().ToList())
                         {
                             projectionEl.AppendChild(node);
                         }
@@ -1168,7 +1168,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
 
             XmlNodeList projectionList = originalCommandDoc.SelectNodes(".//COMPONENT[substring-before(@name,'_')='Projection']");
             bool Released = false;
-            foreach (XmlNode projectionComp in new List<XmlNode>(projectionList.Cast<XmlNode>()))
+            foreach (XmlNode projectionComp in projectionList.Cast<XmlNode>().ToList())
             {
                 XmlNode projDataDescriptionNode = GetDataDescriptionNode(projectionComp.OwnerDocument, projectionComp, "Projection");
                 if (null != projDataDescriptionNode)
