@@ -670,11 +670,21 @@ namespace Evvovik.NGImagingServer.Services
             Process[] processes = Process.GetProcesses();
             foreach (Process p in processes)
             {
+                String strName;
+                try
+                {
+                    strName = p.ProcessName.ToUpper();
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process has ended since the list was taken.
+                    continue;
+                }
                 // The scan server process may appear under its full name or its 8.3 short name, so
                 // both are matched. The compare is done on the upper-cased name, so case does not
                 // matter.
-                if ((p.ProcessName.ToUpper().CompareTo("NGSCANSERVER") == 0) ||
-                    (p.ProcessName.ToUpper().CompareTo("NGSCAN~1") == 0))
+                if ((strName.CompareTo("NGSCANSERVER") == 0) ||
+                    (strName.CompareTo("NGSCAN~1") == 0))
                 {
                     m_Reporter.Information("Found old SCANSERVER process...");
                     p.Kill();

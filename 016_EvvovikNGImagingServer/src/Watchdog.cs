@@ -64,15 +64,23 @@ namespace Evvovik.NGImagingServer
 
         /// <summary>
         /// The process of the reconstruction server: named Recoprocess, or under Mono, where it is
-        /// named mono, the one whose command line runs Recoapplication.
+        /// named mono, the one whose command line runs Recoapplication. A process that has ended
+        /// since the list was taken is none.
         /// </summary>
         private static bool IsReco(Process process, string strProcess, string strApplication)
         {
-            if (process.ProcessName == strProcess)
-                return true;
-            string strCmdLine = "/proc/" + process.Id + "/cmdline";
-            return process.ProcessName.StartsWith("mono") && File.Exists(strCmdLine)
-                && File.ReadAllText(strCmdLine).Contains(strApplication);
+            try
+            {
+                if (process.ProcessName == strProcess)
+                    return true;
+                string strCmdLine = "/proc/" + process.Id + "/cmdline";
+                return process.ProcessName.StartsWith("mono") && File.Exists(strCmdLine)
+                    && File.ReadAllText(strCmdLine).Contains(strApplication);
+            }
+            catch (Exception e) when (e is InvalidOperationException || e is IOException)
+            {
+                return false;
+            }
         }
     }
 }

@@ -24,7 +24,7 @@ namespace norvaLin.Services.Reconstruction.Reco
     /// projection plug-ins (Projection/ProjectionPlugin, each given its element) then get the
     /// volume and their images go to &lt;DestinationPath&gt;/&lt;ScanID&gt;_&lt;Name&gt;/ with the
     /// result XML. A job without a calibration folder uses the server's
-    /// (&lt;ProgramData&gt;/evvovik/Calibration/).
+    /// (&lt;ProgramData&gt;/evvovik/Calibration/), made when it is missing.
     /// </summary>
     public class RecoManager : TaskManager
     {
@@ -79,7 +79,7 @@ namespace norvaLin.Services.Reconstruction.Reco
             XmlNode taskParams = root.SelectSingleNode("RecoParams | ServiceParams");
             m_Params = GenericSerializer<TaskParams>.FromXmlStringIgnoreParentName(taskParams.OuterXml);
             if (string.IsNullOrEmpty(m_Params.CalibrationPath))
-                m_Params.CalibrationPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "evvovik"), "Calibration") + Path.DirectorySeparatorChar;
+                m_Params.CalibrationPath = Directory.CreateDirectory(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "evvovik"), "Calibration")).FullName + Path.DirectorySeparatorChar;
 
             foreach (XmlNode correction in root.SelectNodes("Correction/CorrectionPlugin"))
             {
