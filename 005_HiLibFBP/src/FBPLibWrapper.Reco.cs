@@ -154,7 +154,7 @@ namespace HiLib.FBP
 
         public unsafe ulong ComputeSliceCRC(TaskVolume volume, int index)
         {
-            o* image = (o*)volume.GetVolumeAsSliceImage3D();
+            SliceImage3D* image = (SliceImage3D*)volume.GetVolumeAsSliceImage3D();
             return Crc32(image->Slices[index], (int)volume.SliceSize);
         }
 

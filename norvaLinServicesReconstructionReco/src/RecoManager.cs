@@ -211,7 +211,7 @@ namespace norvaLin.Services.Reconstruction.Reco
 
         private static unsafe void WriteVolume(TaskVolume volume, string folder)
         {
-            HiLib.NImage.o* image = (HiLib.NImage.o*)volume.GetVolumeAsSliceImage3D();
+            HiLib.NImage.SliceImage3D* image = (HiLib.NImage.SliceImage3D*)volume.GetVolumeAsSliceImage3D();
             for (int z = 0; z < volume.SizeZ; z++)
             {
                 ushort[] slice = new ushort[volume.SliceSize];

@@ -1,6 +1,6 @@
 // Stand-in for HiLib.NImage, the maker's native image library (C++/CLI), which cannot be had:
-// only what TaskVolume calls. A volume object `o` holds the slice pointers of a 3-D ushort
-// image so that the reconstruction and projection stand-ins can read and write its voxels.
+// only what TaskVolume calls. A volume object, SliceImage3D, holds the slice pointers of a 3-D
+// ushort image so that the reconstruction and projection stand-ins can read and write its voxels.
 using System;
 using System.Runtime.InteropServices;
 
@@ -11,7 +11,7 @@ namespace HiLib.NImage
     /// slices and the slice table (allocated with Marshal.AllocHGlobal) are freed with the volume.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public unsafe struct o
+    public unsafe struct SliceImage3D
     {
         public ushort** Slices;
         public int SizeX;
@@ -21,7 +21,7 @@ namespace HiLib.NImage
     }
 
     /// <summary>
-    /// An image as the projection controllers see a volume: the same layout as the slice image o.
+    /// An image as the projection controllers see a volume: the same layout as SliceImage3D.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public unsafe struct hiImage
@@ -64,7 +64,7 @@ namespace HiLib.NImage
         /// <summary>
         /// Constructs the volume in place over the given slices.
         /// </summary>
-        public static o* qu(o* self, ushort** data, int width, int height, int slices, bool deleteflag)
+        public static SliceImage3D* ConstructSliceImage3D(SliceImage3D* self, ushort** data, int width, int height, int slices, bool deleteflag)
         {
             self->Slices = data;
             self->SizeX = width;
@@ -75,11 +75,11 @@ namespace HiLib.NImage
         }
 
         /// <summary>
-        /// Frees a volume made by @new (and qu), with its slices when it owns them.
+        /// Frees a volume made by @new (and ConstructSliceImage3D), with its slices when it owns them.
         /// </summary>
         public static void delete(void* pointer)
         {
-            o* volume = (o*)pointer;
+            SliceImage3D* volume = (SliceImage3D*)pointer;
             if (volume->OwnsSlices != 0 && volume->Slices != null)
             {
                 for (int z = 0; z < volume->SizeZ; z++)

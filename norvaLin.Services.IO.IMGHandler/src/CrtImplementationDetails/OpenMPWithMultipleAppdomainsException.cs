@@ -1,6 +1,6 @@
 using System;
 
-namespace b
+namespace CrtImplementationDetails
 {
     [Serializable]
     class OpenMPWithMultipleAppdomainsException : Exception

@@ -8,7 +8,7 @@ namespace norvaLin.Services.Threading
 {
 	public unsafe partial class TaskVolume : IDisposable
 	{
-		private o* m_pSliceImage3DUShort;
+		private SliceImage3D* m_pSliceImage3DUShort;
 		private uint m_SizeX;
 		private uint m_SizeY;
 		private uint m_SizeZ;
@@ -29,16 +29,16 @@ namespace norvaLin.Services.Threading
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool SetData(ushort** data, int width, int height, int slices, [MarshalAs(UnmanagedType.U1)] bool deleteflag)
 		{
-			o* new_slice_image3d = (o*)Module1.@new(112UL);
-			o* slice_image3d;
+			SliceImage3D* new_slice_image3d = (SliceImage3D*)Module1.@new(112UL);
+			SliceImage3D* slice_image3d;
 			try
 			{
-				slice_image3d = new_slice_image3d != null ? Module1.qu(new_slice_image3d, data, width, height, slices, deleteflag) : null;
+				slice_image3d = new_slice_image3d != null ? Module1.ConstructSliceImage3D(new_slice_image3d, data, width, height, slices, deleteflag) : null;
 			}
 			catch
 			{
-				// If qu throws, the raw 112-byte block is freed before rethrowing, so the stored
-				// pointer and sizes keep their earlier values.
+				// If ConstructSliceImage3D throws, the raw 112-byte block is freed before rethrowing,
+				// so the stored pointer and sizes keep their earlier values.
 				Module1.delete((void*)new_slice_image3d);
 				throw;
 			}

@@ -137,11 +137,11 @@ namespace norvaLin.Services.Threading
             }
             catch (Exception ex)
             {
-                String sQuestion = "WriteImage Error ";
-                if ( image != null) sQuestion += image.DataFilename;
+                String sErrorText = "WriteImage Error ";
+                if ( image != null) sErrorText += image.DataFilename;
                 // Only the first failure stops further work, but a later failure overwrites this
                 // error.
-                m_Error = new TaskError(sQuestion, ex.Message, ex.Source);
+                m_Error = new TaskError(sErrorText, ex.Message, ex.Source);
             }
             // Counted once per delegate, not per image written, so WriteCount can be lower than
             // the number of images.

@@ -3,7 +3,7 @@ using System;
 namespace norvaLin.DataController
 {
     /// <summary>
-    /// Ceph Ppoperty Class
+    /// Ceph Property Class
     /// </summary>
     public class CephProperties
     {

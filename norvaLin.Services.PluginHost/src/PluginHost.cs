@@ -9,7 +9,7 @@ using norvaLin.Utilities.Logging;
 namespace norvaLin.Services
 {
     /// <summary>
-    /// The plugin host allows loading new plugins from asseblies
+    /// The plugin host allows loading new plugins from assemblies
     /// </summary>
     public class PluginHost
     {
