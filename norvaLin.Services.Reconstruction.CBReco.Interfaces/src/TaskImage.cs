@@ -28,7 +28,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
 
 			writer.Close();
 
-			return writer.ToString(); ;
+			return writer.ToString();
 		}
 
 		#endregion

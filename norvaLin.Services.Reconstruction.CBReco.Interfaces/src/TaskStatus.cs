@@ -112,7 +112,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
 			writer.Close();
 
 			// Reading a StringWriter after Close still returns the buffered text.
-			return writer.ToString(); ;
+			return writer.ToString();
 		}
 
 		#endregion

@@ -105,13 +105,13 @@ namespace norvaLin.Services.Reconstruction.FBP
 
         void Initialize(TaskImage imageIn)
         {
-            Logger m_Logger = new Logger("FBPLibAddin");
-            m_Logger.Info("Addin::Initialize()");
+            Logger logger = new Logger("FBPLibAddin");
+            logger.Info("Addin::Initialize()");
 
             // Default used when no image is given, as when called from Initialize(ITaskParams,
             // string). This only depends on the image count.
             bool bCorrectDuplicateTimestamps = (m_Params.ImageInCount > 200);
-            double startPtialImage = 0;
+            double startPartialImage = 0;
             double endPartialImage = 0;
             if (imageIn != null)
             {
@@ -134,10 +134,10 @@ namespace norvaLin.Services.Reconstruction.FBP
                         this.m_Params.VoxelSizeZ = 0.1;
                         this.m_Params.VolSizeX = 512;
                         this.m_Params.VolSizeY = 512;
-                        this.m_Params.VolSizeZ = 800; ;
+                        this.m_Params.VolSizeZ = 800;
                     }
                 }
-                startPtialImage = imageIn.CBInfoData.GetStartTimeStamp();
+                startPartialImage = imageIn.CBInfoData.GetStartTimeStamp();
                 endPartialImage = imageIn.CBInfoData.GetEndTimeStamp();
                 m_Params.InheritFromImage(imageIn);
                 // When an image is present, this replaces the count-based guess made above.
@@ -148,7 +148,7 @@ namespace norvaLin.Services.Reconstruction.FBP
                     (!imageIn.IsHamamatsuSensor() && m_Params.ImageInCount > 200));
             }
 
-            m_Params.LoadProjectionMatrices(bCorrectDuplicateTimestamps, startPtialImage, endPartialImage);
+            m_Params.LoadProjectionMatrices(bCorrectDuplicateTimestamps, startPartialImage, endPartialImage);
 
             // Without projection matrices the library is never created, so m_FBPLib stays null.
             if (m_Params.ProjectionMatrices == null)
@@ -160,7 +160,7 @@ namespace norvaLin.Services.Reconstruction.FBP
             ComputerInfo info = new ComputerInfo();
             double gb = info.TotalPhysicalMemory;
             gb /= (1024.0 * 1024 * 1024);
-            m_Logger.Debug("Physical Memory: " + gb.ToString() + "GB");
+            logger.Debug("Physical Memory: " + gb.ToString() + "GB");
 
             // A saved voxel mask is reused and skips the memory check. Otherwise MAR is disabled
             // below 1.8 GB by renaming the "MAR:" filter tag, which changes the filter string
@@ -169,7 +169,7 @@ namespace norvaLin.Services.Reconstruction.FBP
                 m_FBPLib.SetMARVoxelMaskData(File.ReadAllBytes(this.m_MARVoxelMaskFilename));
             else if (gb < 1.8)
             {
-                m_Logger.Debug("Warning: You need at least 2GB physical RAM for MAR filtering. Turning MAR filter off.");
+                logger.Debug("Warning: You need at least 2GB physical RAM for MAR filtering. Turning MAR filter off.");
                 m_Params.FilterDescription = m_Params.FilterDescription.Replace("MAR:", "XX:");
             }
 

@@ -300,11 +300,11 @@ namespace norvaLin.Services.Reconstruction.CBReco
                 return null;
             }
             XmlNode nodeCreated = null;
-            string strDataDescritpion = this.GetPropertyValueString(node, "NGDataDescription");
-            if (!string.IsNullOrEmpty(strDataDescritpion))
+            string strDataDescription = this.GetPropertyValueString(node, "NGDataDescription");
+            if (!string.IsNullOrEmpty(strDataDescription))
             {
                 nodeCreated = doc.CreateElement(strNodeName);
-                nodeCreated.InnerXml = strDataDescritpion;
+                nodeCreated.InnerXml = strDataDescription;
             }
             return nodeCreated;
         }
@@ -675,8 +675,8 @@ namespace norvaLin.Services.Reconstruction.CBReco
             IPAddress ClientAddress = Dns.GetHostEntry(servername).AddressList[0];
             m_Server = new TcpListener(ClientAddress, port);
 
-            string LogS = "Start Server " + ClientAddress.ToString() + ":" + port.ToString();
-            this.WriteLog(LogS);
+            string strLog = "Start Server " + ClientAddress.ToString() + ":" + port.ToString();
+            this.WriteLog(strLog);
             m_Server.Start();
         }
 
