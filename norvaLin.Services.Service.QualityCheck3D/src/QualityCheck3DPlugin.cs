@@ -135,13 +135,13 @@ namespace norvaLin.Services.Service.QualityCheck
             // That projection is also saved for inspection.
             if (m_ProcessedImages == m_QCParams.CheckImageNo && m_QCParams.GWparam != null)
             {
-                HiLib.Services.QualityCheck2DWrapper rd = new HiLib.Services.QualityCheck2DWrapper();
-                rd.Init((int)m_Params.ImageInSizeX, (int)m_Params.ImageInSizeY, m_QCParams.ROI_GW);
-                HiLib.Services.TestResult result = rd.CheckGW(imageIn.Data, m_QCParams.GWparam.Reference, m_QCParams.GWparam.LowerLimit, m_QCParams.GWparam.UpperLimit);
+                HiLib.Services.QualityCheck2DWrapper grayValueCheck = new HiLib.Services.QualityCheck2DWrapper();
+                grayValueCheck.Init((int)m_Params.ImageInSizeX, (int)m_Params.ImageInSizeY, m_QCParams.ROI_GW);
+                HiLib.Services.TestResult result = grayValueCheck.CheckGW(imageIn.Data, m_QCParams.GWparam.Reference, m_QCParams.GWparam.LowerLimit, m_QCParams.GWparam.UpperLimit);
                 m_QCParams.GWparam.SetResult(result);
 
                 string path = QualityFolder.CreateFolder(m_Params);
-                IMGImageFile imgFile = new IMGImageFile((uint)imageIn.SizeX, (uint)imageIn.SizeY);
+                IMGImageFile imgFile = new IMGImageFile(imageIn.SizeX, imageIn.SizeY);
                 imgFile.CBTag.NoOfPartImages = 1;
                 imgFile.CBTag.PartImageNo = 1;
                 imgFile.CBTag.strProgramBaseName = "QualityCheck3DPlugin";

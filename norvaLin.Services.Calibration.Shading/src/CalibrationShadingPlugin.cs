@@ -221,7 +221,7 @@ namespace norvaLin.Services.Calibration.Shading
             // images and 210 processed, the index is 10 + 200/2 = 110.
             int middleImageIndex = preDKImages + (m_ProcessedImages - preDKImages)/2;
             TaskImage controlImage = m_InputImages[middleImageIndex].Clone();
-            ShadingCorrectionWrapper controlImageShadingCorrrectionWrapper = new ShadingCorrectionWrapper();
+            ShadingCorrectionWrapper controlImageShadingCorrectionWrapper = new ShadingCorrectionWrapper();
 
             // setup and init control image wrapper
 
@@ -236,7 +236,7 @@ namespace norvaLin.Services.Calibration.Shading
             correctionShadingParams.FilterMode = 3; // invalid data is requested as VALID_MASKED data
             correctionShadingParams.CorrectionMode = 1;
 
-            bool initResult = controlImageShadingCorrrectionWrapper.Init(correctionParams, correctionShadingParams, 0); // force recalculaion to get the corrrect scattering correction values every time, a blemish map could have been changed
+            bool initResult = controlImageShadingCorrectionWrapper.Init(correctionParams, correctionShadingParams, 0); // force recalculation to get the correct scattering correction values every time, a blemish map could have been changed
             if (!initResult)
             {
                 // control image could not be generated, but the image quality is okay so returning here is fine.
@@ -244,7 +244,7 @@ namespace norvaLin.Services.Calibration.Shading
             }
 
             // only use a noraml xray image if the wrapper can process it:
-            if (controlImageShadingCorrrectionWrapper.ProcessImage(controlImage.Data, controlImage.Index, (uint)controlImage.CBInfoData.GreyFilterState))
+            if (controlImageShadingCorrectionWrapper.ProcessImage(controlImage.Data, controlImage.Index, (uint)controlImage.CBInfoData.GreyFilterState))
             {
                 // save the control image:
                 controlImage.DataFilename = Path.Combine(this.m_Params.DestinationPath, @"ShadingControlImage.img");
