@@ -39,7 +39,7 @@ namespace norvaLin.Services.Threading
 			{
 				// If ConstructSliceImage3D throws, the raw 112-byte block is freed before rethrowing,
 				// so the stored pointer and sizes keep their earlier values.
-				Module1.delete((void*)new_slice_image3d);
+				Module1.delete(new_slice_image3d);
 				throw;
 			}
 			// A null result still replaces the stored pointer, but the sizes keep their previous

@@ -138,10 +138,10 @@ namespace norvaLin.Services.IO
             double result = 0.0;
             ushort xrayPulseWidth = XrayPulseWidth;
             if (xrayPulseWidth < 500)
-                result = (double)xrayPulseWidth * 0.05 - 35.5;
+                result = xrayPulseWidth * 0.05 - 35.5;
             else
                 result = -14.25;
-            return (double)TimeStamp * 2e-5 + result;
+            return TimeStamp * 2e-5 + result;
         }
 
         /// <summary>
@@ -156,12 +156,12 @@ namespace norvaLin.Services.IO
             if (startAngle > 0)
             {
                 ushort xrayPulseWidth = XrayPulseWidth;
-                double num;
+                double pulseOffset;
                 if (xrayPulseWidth < 500)
-                    num = (double)xrayPulseWidth * 0.05 - 35.5;
+                    pulseOffset = xrayPulseWidth * 0.05 - 35.5;
                 else
-                    num = -14.25;
-                result = (double)startAngle + num;
+                    pulseOffset = -14.25;
+                result = startAngle + pulseOffset;
             }
             else
             {
@@ -170,16 +170,16 @@ namespace norvaLin.Services.IO
                     result = 0.0;
                     return result;
                 }
-                double num2 = 1.0;
+                double weight = 1.0;
                 ushort noOfPartImages = NoOfPartImages;
                 ushort partImageNo = PartImageNo;
                 // The weight is (1 - PartImageNo) / (NoOfPartImages - PartImageNo). Example: 10
                 // part images with part 4 gives -3/6 = -0.5. Equal counts skip the division and
                 // keep weight 1, which returns the end time stamp.
                 if (noOfPartImages != partImageNo)
-                    num2 = (1.0 - (double)partImageNo) / (double)(noOfPartImages - partImageNo);
-                result = GetProjectionTimeStamp() * (1.0 - num2);
-                result += GetEndTimeStamp() * num2;
+                    weight = (1.0 - partImageNo) / (noOfPartImages - partImageNo);
+                result = GetProjectionTimeStamp() * (1.0 - weight);
+                result += GetEndTimeStamp() * weight;
             }
             return result;
         }
@@ -193,10 +193,10 @@ namespace norvaLin.Services.IO
             double result = 0.0;
             ushort xrayPulseWidth = XrayPulseWidth;
             if (xrayPulseWidth < 500)
-                result = (double)xrayPulseWidth * 0.05 - 35.5;
+                result = xrayPulseWidth * 0.05 - 35.5;
             else
                 result = -14.25;
-            return (double)AngleFactor + result;
+            return AngleFactor + result;
         }
 
         /// <summary>
@@ -206,7 +206,7 @@ namespace norvaLin.Services.IO
         {
             ushort xrayPulseWidth = XrayPulseWidth;
             if (xrayPulseWidth < 500)
-                return (double)xrayPulseWidth * 0.05 - 35.5;
+                return xrayPulseWidth * 0.05 - 35.5;
             else
                 return -14.25;
         }
