@@ -32,27 +32,27 @@ namespace HiLib.FBP
         public unsafe FBPLibWrapper()
         {
             CFBPLib* pCFBPLib = (CFBPLib*)NativeHeap.Allocate(1632UL);
-            bool flag = false;
+            bool constructed = false;
             CFBPLib* value;
             try
             {
                 if (pCFBPLib != null)
                 {
                     value = CFBPLib.Construct(pCFBPLib);
-                    flag = true;
+                    constructed = true;
                 }
                 else
                 {
                     value = null;
-                    flag = true;
+                    constructed = true;
                 }
             }
             finally
             {
-                // If Construct throws, flag stays false and this frees the raw block, so a failed
+                // If Construct throws, constructed stays false and this frees the raw block, so a failed
                 // construction leaks no native memory. A null allocation leaves m_pFBPLib null
                 // instead of throwing.
-                if (!flag)
+                if (!constructed)
                 {
                     NativeHeap.Free(pCFBPLib);
                 }

@@ -102,7 +102,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
             {
                 // The disconnect command is sent and its reply awaited before the socket is
                 // closed.
-                Listen("Disconnect", (string)null);
+                Listen("Disconnect", null);
                 // delay
                 Thread.Sleep(100);
                 lock (m_ListenLock)
@@ -287,7 +287,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
         /// <returns>The response from the server</returns>
         public String Start()
         {
-            return Listen("Start", (string)null).Status;
+            return Listen("Start", null).Status;
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
         /// <returns>The response from the server</returns>
         public String Release()
         {
-            return Listen("Release", (string)null).Status;
+            return Listen("Release", null).Status;
         }
         
        /// <summary>
@@ -315,7 +315,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
        /// <returns>The response message from the server</returns>
         public String Stop()
         {
-            return Listen("Stop", (string)null).Status;
+            return Listen("Stop", null).Status;
         }
 
         /// <summary>
@@ -337,7 +337,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
         {
             get
             {
-                return Listen("get_Status", (string)null).Status;
+                return Listen("get_Status", null).Status;
             }
         }
 
@@ -351,7 +351,7 @@ namespace norvaLin.Services.Reconstruction.CBReco
             {
                 // Information returns the reply's Parameters, unlike the other calls, which return
                 // its Status.
-                return Listen("Information", (string)null).Parameters;
+                return Listen("Information", null).Parameters;
             }
         }
 

@@ -28,8 +28,8 @@ namespace norvaLin.Services.Reconstruction.FBP
         /// <param name="LibParamsArg"></param>
         public FBPParams(FBPLibParams LibParamsArg)
         {
-            // The cast is redundant, and a null argument makes the following lines throw.
-            LibParams = LibParamsArg as FBPLibParams;
+            // A null argument makes the following lines throw.
+            LibParams = LibParamsArg;
 
             TimeStamp = LibParams.TimeStamp;
             Description = LibParams.Description;
@@ -306,7 +306,7 @@ namespace norvaLin.Services.Reconstruction.FBP
             {
                 Initialize(imageIn);
             }
-            m_FBPLib.ProcessImage(imageIn.Data, (int)imageIn.Index);
+            m_FBPLib.ProcessImage(imageIn.Data, imageIn.Index);
             try
             {
                 if (m_Params.XRayDoseParams == null)

@@ -49,7 +49,7 @@ namespace norvaLin.Services.Reconstruction.Projection.Ceph
 
             // This writes into the shared ProjectionParams, so the caller sees 12-bit output after
             // Initialize.
-            m_ProjParams.ImageOutBitDepth = (uint)12;
+            m_ProjParams.ImageOutBitDepth = 12;
             
             // The rotation angles are in radians: -1.9198621771937625 is -110 degrees about X and
             // -0.17453292519943295 is -10 degrees about Y.
