@@ -48,7 +48,7 @@ namespace HiLib.Calibration
             if(id == 59500)  // Special case for old XA
             {
                 P = new CalibrationSensorParams();
-                double fAngOffset = (double)m_pPDSLib.Calib.fAngOffset;   // Expected pixel offset
+                double fAngOffset = m_pPDSLib.Calib.fAngOffset;   // Expected pixel offset
                 fAngOffset -= 202;                                        // Assume that TU value of reference sensor was 202
                 // Offsets of 200 pixels or more rate quality 0 and leave DeltaTurnUnitOffset
                 // unset.

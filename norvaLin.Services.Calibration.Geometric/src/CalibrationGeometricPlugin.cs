@@ -136,12 +136,12 @@ namespace norvaLin.Services.Calibration.Geometric
             if (m_ProcessedImages == 0)
             {
                 m_Params.InheritFromImage(imageIn);
-                m_GeometricCalibParams.GeometricParamFilename = GeometricParametersIO.GetCalibFilename(m_Params.DestinationPath, (uint)imageIn.CBInfoData.GeoCalibID, imageIn.CBInfoData.SequenceID);
+                m_GeometricCalibParams.GeometricParamFilename = GeometricParametersIO.GetCalibFilename(m_Params.DestinationPath, imageIn.CBInfoData.GeoCalibID, imageIn.CBInfoData.SequenceID);
 
                 // Setup is deferred to the first image because the calibration and sequence IDs,
                 // and the destination file name built from them, come only from the image's CB
                 // info; later images reuse the wrapper created here.
-                this.Initialize((uint)imageIn.CBInfoData.GeoCalibID, imageIn.CBInfoData.SequenceID);
+                this.Initialize(imageIn.CBInfoData.GeoCalibID, imageIn.CBInfoData.SequenceID);
             }
 
             if (m_CalibrationWrapper == null)

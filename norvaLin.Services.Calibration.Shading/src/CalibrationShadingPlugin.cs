@@ -183,7 +183,7 @@ namespace norvaLin.Services.Calibration.Shading
             try
             {
                 // C++/CLI wrapper
-                m_CalibrationWrapper.ProcessImage(imageIn.Data, imageIn.Index, (uint)imageIn.CBInfoData.GreyFilterState);
+                m_CalibrationWrapper.ProcessImage(imageIn.Data, imageIn.Index, imageIn.CBInfoData.GreyFilterState);
 
                 // keep image in buffer to be able to access it in final processing step:
                 m_InputImages[m_ProcessedImages] = imageIn;
@@ -244,7 +244,7 @@ namespace norvaLin.Services.Calibration.Shading
             }
 
             // only use a noraml xray image if the wrapper can process it:
-            if (controlImageShadingCorrectionWrapper.ProcessImage(controlImage.Data, controlImage.Index, (uint)controlImage.CBInfoData.GreyFilterState))
+            if (controlImageShadingCorrectionWrapper.ProcessImage(controlImage.Data, controlImage.Index, controlImage.CBInfoData.GreyFilterState))
             {
                 // save the control image:
                 controlImage.DataFilename = Path.Combine(this.m_Params.DestinationPath, @"ShadingControlImage.img");
@@ -301,7 +301,7 @@ namespace norvaLin.Services.Calibration.Shading
                 // The index may be negative for dark images. Those are still passed to the
                 // correction wrapper but are not recorded in the per-image arrays below.
                 int index = m_InputImages[i].Index; // index of X-Ray image starting with 0
-                    shadingCorrectionWrapper.ProcessImage(m_InputImages[i].Data, index, (uint)m_InputImages[i].CBInfoData.GreyFilterState, imageQuality);
+                    shadingCorrectionWrapper.ProcessImage(m_InputImages[i].Data, index, m_InputImages[i].CBInfoData.GreyFilterState, imageQuality);
                     if (index >= 0)
                     {
                         m_ShadingCalibParams.MeanValue[index] = imageQuality.fMean;

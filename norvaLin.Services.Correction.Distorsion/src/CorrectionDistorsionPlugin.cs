@@ -139,13 +139,13 @@ public class CorrectionDistorsionPlugin : norvaLin.Services.Correction.ICorrecti
 
         // ImageInCount corresponds to the number of individually corrected project images
         // = m_CBInfoData.NoOfPartImages
-        this.m_CorrectionParams.ImageInCount = (uint)imageIn.CBInfoData.NoOfPartImages;
+        this.m_CorrectionParams.ImageInCount = imageIn.CBInfoData.NoOfPartImages;
         this.m_CorrectionParams.ImageOutCount = this.m_CorrectionParams.ImageInCount;
 
         // Input and output buffers differ in size. The native routine writes the padded result of
         // ImageOutSizeX by ImageOutSizeY into imageOut.Data.
         m_CorrectionWrapper.ProcessImage(imageIn.Index, imageOut.CBInfoData.GetProjectionTimeStamp(),
-            (int)imageOut.CBInfoData.NoOfPartImages,
+            imageOut.CBInfoData.NoOfPartImages,
             imageIn.Data, imageOut.Data);
     }
 

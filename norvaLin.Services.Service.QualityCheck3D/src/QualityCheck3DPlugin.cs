@@ -244,7 +244,7 @@ namespace norvaLin.Services.Service.QualityCheck
                 GenericSerializer<QualityCheck3DParams>.SaveXml(m_QCParams, path + "\\QualityCheck2DResult.xml", "QualityCheck2DParams");
                 for (int i=0; i<3; i++)
                 {
-                    IMGImageFile imgFile = new IMGImageFile((uint)taskImages[i].SizeX, (uint)taskImages[i].SizeY);
+                    IMGImageFile imgFile = new IMGImageFile(taskImages[i].SizeX, taskImages[i].SizeY);
                     // The three slices are written as part images 1 to 3 of one set, in the axial,
                     // coronal, sagittal order of taskImages.
                     imgFile.CBTag.NoOfPartImages = 3;

@@ -232,12 +232,12 @@ namespace norvaLin.Services.Service.QualityCheck
          TaskImage slice = new TaskImage();
          // The centre slice is used for noise, the central mean and the central ROI. The three
          // neighbouring slices are averaged for the bottom ROIs.
-         slice = m_FBPSlicing.GetSlice((int)m_imgPosMid, FBPLibSlicing.Orientation.Axial);
+         slice = m_FBPSlicing.GetSlice(m_imgPosMid, FBPLibSlicing.Orientation.Axial);
 
          TaskImage[] slices = new TaskImage[3];
-         slices[0] = m_FBPSlicing.GetSlice((int)m_QCParams.SlicePosition, FBPLibSlicing.Orientation.Axial);
-         slices[1] = m_FBPSlicing.GetSlice((int)m_QCParams.SlicePosition + 2, FBPLibSlicing.Orientation.Axial);
-         slices[2] = m_FBPSlicing.GetSlice((int)m_QCParams.SlicePosition - 2, FBPLibSlicing.Orientation.Axial);
+         slices[0] = m_FBPSlicing.GetSlice(m_QCParams.SlicePosition, FBPLibSlicing.Orientation.Axial);
+         slices[1] = m_FBPSlicing.GetSlice(m_QCParams.SlicePosition + 2, FBPLibSlicing.Orientation.Axial);
+         slices[2] = m_FBPSlicing.GetSlice(m_QCParams.SlicePosition - 2, FBPLibSlicing.Orientation.Axial);
 
          // This is a copy so that the drawn ROI borders change only the image written to disk, not
          // the slicer's data.
@@ -348,7 +348,7 @@ namespace norvaLin.Services.Service.QualityCheck
             for (int i = 0; i < ROI.Width; i++)
             {
                // Pixel (Left + i, Top + j) is at index (Top + j) * width + Left + i.
-               calculationArea[i + j * rowLength] = (ushort)image[ROI.Top * width + ROI.Left + i + j * width];
+               calculationArea[i + j * rowLength] = image[ROI.Top * width + ROI.Left + i + j * width];
             }
          }
 
@@ -375,7 +375,7 @@ namespace norvaLin.Services.Service.QualityCheck
          {
             for (int i = 0; i < ROI.Width; i++)
             {
-               calculationArea[i + j * rowLength] = (ushort)image[ROI.Top * Width + ROI.Left + i + j * Width];
+               calculationArea[i + j * rowLength] = image[ROI.Top * Width + ROI.Left + i + j * Width];
             }
          }
 
