@@ -550,7 +550,7 @@ namespace Evvovik.NGImagingServer.Services
 			if (strScanType.Length == 0) {
 				return ScanCommand.ScanType.NORMAL;
 			}
-			string strType = (string) strScanType.ToUpper();
+			string strType = strScanType.ToUpper();
 			if (strType.CompareTo("NORMAL") == 0) { 
 				return ScanCommand.ScanType.NORMAL;
 			} else if (strType.CompareTo("RESCUE1") == 0) { 

@@ -104,30 +104,26 @@ namespace Evvovik.NGImagingServer.Services
 
             if (e.EventType == ZipProgressEventType.Saving_Started)
             {
-                ZipProgressEventArgs args = e as ZipProgressEventArgs;
-                m_Reporter.Information(String.Format("ZIP_SAVE: {0}", args.ArchiveName));
-                m_StatusCallback(0, String.Format("ZIP_SAVE: {0}", args.ArchiveName));
+                m_Reporter.Information(String.Format("ZIP_SAVE: {0}", e.ArchiveName));
+                m_StatusCallback(0, String.Format("ZIP_SAVE: {0}", e.ArchiveName));
                 return;
             }
 
             else if (e.EventType == ZipProgressEventType.Saving_Completed)
             {
-                ZipProgressEventArgs args = e as ZipProgressEventArgs;
-                m_Reporter.Information(String.Format("ZIP_DONE: {0}", args.ArchiveName));
-                m_StatusCallback(100, String.Format("ZIP_DONE: {0}", args.ArchiveName));
+                m_Reporter.Information(String.Format("ZIP_DONE: {0}", e.ArchiveName));
+                m_StatusCallback(100, String.Format("ZIP_DONE: {0}", e.ArchiveName));
                 return;
             }
 
             if (e.EventType == ZipProgressEventType.Saving_BeforeWriteEntry)
             {
-                ZipProgressEventArgs ev = e as ZipProgressEventArgs;
-          
                 // Fraction of entries already saved when this entry starts, scaled to 0–100 and
                 // truncated. For example, 3 of 8 saved gives 37. The last entry reports below 100;
                 // only Saving_Completed sends 100. Zero entries never reach this event.
-                uint per = (uint)((((float)e.EntriesSaved) / (float)ev.EntriesTotal) * 100.0f);
+                uint per = (uint)((float)e.EntriesSaved / e.EntriesTotal * 100.0f);
 
-                m_StatusCallback(per, String.Format("ZIP_WRITE: {0} ({1}/{2})", ev.CurrentEntry.FileName, e.EntriesSaved, ev.EntriesTotal));
+                m_StatusCallback(per, String.Format("ZIP_WRITE: {0} ({1}/{2})", e.CurrentEntry.FileName, e.EntriesSaved, e.EntriesTotal));
             }
 
         }

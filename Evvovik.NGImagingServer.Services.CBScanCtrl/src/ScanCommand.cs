@@ -218,7 +218,7 @@ namespace Evvovik.NGImagingServer.Services
 
             // prepare command structure
             NG_CMD _Cmd = new NG_CMD();
-            INGCmd Cmd = (INGCmd)_Cmd;
+            INGCmd Cmd = _Cmd;
 
             Cmd.strXMLBody = this.strXMLCmd;// -> pass them along unchanged
             Cmd.strXMLHeader = m_strXMLCmdHeader;// -> pass them along unchanged
@@ -666,7 +666,7 @@ namespace Evvovik.NGImagingServer.Services
                 {
                     // The sessionid attribute must parse as an unsigned 64-bit number. If it is
                     // missing or malformed, the id stays 0 and a warning is logged.
-                    ulSCSSession = (ulong)Convert.ToUInt64(NGSessionIDNode.Attributes.GetNamedItem("sessionid").Value);
+                    ulSCSSession = Convert.ToUInt64(NGSessionIDNode.Attributes.GetNamedItem("sessionid").Value);
                 }
             }
             catch (Exception ex)
@@ -691,7 +691,7 @@ namespace Evvovik.NGImagingServer.Services
                 if (def.Key.ToString().CompareTo("DEVICECMD") == 0)
                 {
                     NG_CMD cmd = new NG_CMD();
-                    INGCmd Ing = (INGCmd)cmd;
+                    INGCmd Ing = cmd;
                     Ing.strXMLBody = def.Value.ToString(); //-> set requested device cmd
                     Ing.strXMLHeader = m_strXMLCmdHeader;// -> pass them along unchanged
                     SendDeviceCommand(Ing);

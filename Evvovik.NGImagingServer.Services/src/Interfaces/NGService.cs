@@ -5,7 +5,7 @@ using System.Text;
 namespace Evvovik.NGImagingServer.Services.Interfaces
 {
 	/// <summary>
-	/// Summary description for IServcie.
+	/// Summary description for INGService.
 	/// </summary>
 	public interface INGService
 	{
@@ -148,7 +148,7 @@ namespace Evvovik.NGImagingServer.Services.Interfaces
         /// <returns></returns>
         public abstract bool Exit();
 		/// <summary>
-		/// Extracts th eBody element out of the header
+		/// Extracts the body element out of the header
 		/// </summary>
 		/// <param name="strNGIS_BODY"></param>
 		/// <param name="strCmdElement"></param>
@@ -180,9 +180,7 @@ namespace Evvovik.NGImagingServer.Services.Interfaces
                     {
                         break;
                     }
-				    XmlNodeType nt1 = reader.NodeType;
-
-				    switch(nt1)
+				    switch(reader.NodeType)
 				    {
 					    case XmlNodeType.Element:
 						    strCmdElement = reader.Name;
