@@ -130,7 +130,7 @@ namespace Evvovik.NGImagingServer.Services.Interfaces
 
 		public IError Error
 		{
-			get{return (IError)m_Error;}
+			get{return m_Error;}
 			// The cast throws InvalidCastException if the value is an IError that is not an Error,
 			// and stores the same object without copying it.
 			set { m_Error = (Error)value; }

@@ -29,8 +29,8 @@ namespace Evvovik.NGServerController {
         private bool m_IsConnected;
         private string m_strUNCShare;
         private bool m_IsConnectedToRemoteMachine = false;
-        byte[] p = Encoding.UTF8.GetBytes("PASSWORD_PLACEHOLDER");
-        byte[] u = Encoding.UTF8.GetBytes("USERNAME_PLACEHOLDER");
+        byte[] m_Password = Encoding.UTF8.GetBytes("PASSWORD_PLACEHOLDER");
+        byte[] m_UserName = Encoding.UTF8.GetBytes("USERNAME_PLACEHOLDER");
         private System.Threading.Timer m_RefreshTimer;
         private ServiceControllerStatus m_LastServiceStatus;
         public MainForm() {
@@ -201,7 +201,7 @@ namespace Evvovik.NGServerController {
 
             try {
                 UTF8Encoding utf8 = new UTF8Encoding();
-                NetUtil.NetUseConnect(m_strUNCShare, null, utf8.GetString(u), utf8.GetString(p));
+                NetUtil.NetUseConnect(m_strUNCShare, null, utf8.GetString(m_UserName), utf8.GetString(m_Password));
             }
             catch (Win32Exception ex) {
                 Report("Could not access remote RCU: " + ex.Message.ToString());

@@ -68,7 +68,7 @@ namespace Evvovik.NGImagingServer
 			m_ServerThread.Start();
 		}
 
-		// stopping the ip reporter; this method ist called before
+		// stopping the ip reporter; this method is called before
 		// this DLL is unloaded
 		public void Stop()
 		{
@@ -128,11 +128,11 @@ namespace Evvovik.NGImagingServer
 		{
 			IPHostEntry iphost = Dns.Resolve(Dns.GetHostName());
 			IPAddress addr = iphost.AddressList[0];
-			IPEndPoint EPlocal = new IPEndPoint(IPAddress.Any, m_nPort);
+			IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, m_nPort);
 			Socket sListen = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			try
 			{
-				sListen.Bind(EPlocal);				// set local address and port
+				sListen.Bind(localEndPoint);				// set local address and port
 				sListen.Listen(100);					// open connection
 				// accept connections until stopped
 				while(m_fStop == false)
