@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace Evvovik.License.CryptoModule.Interfaces
 {
 	/// <summary>
-	/// The class is using by the ILMInventory interface. ILMInventroy contains a list of all licensed Dongle.
+	/// The class is used by the ILMInventory interface. ILMInventory contains a list of all licensed Dongle.
 	/// All newly generated activationcode and also all revocationcode are only valid for a particular key, which is specified by the corresponding serial number/
 	/// key.
 	/// </summary>	

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace Evvovik.License.CryptoModule.Interfaces
 {
 	/// <summary>
-	/// ICryproModule interface.
+	/// ICryptoModule interface.
 	/// </summary>
 	[ComVisible(true)]
 	[Guid("8C3B7C93-6DD6-4b86-AAA3-A1939486107B")]
@@ -40,12 +40,12 @@ namespace Evvovik.License.CryptoModule.Interfaces
 		/// The method was used during the two step register procedure of the license client but now it is almost depricated.
 		/// </summary>
 		/// <param name="xmlString"> Confirmation code that has been received from IMS</param>
-		/// <returns>return a ILMReponse type</returns>
+		/// <returns>return an ILMResponse type</returns>
 		ILMResponse ConfirmRegister(ref string xmlString);
 
 		/// <summary>
 		/// Request a ticket from LM for a LM function (see below). 
-		/// For this function the client has to respond with the Response on the LMNGTrasnform function, which has been called on the client side before.
+		/// For this function the client has to respond with the Response on the LMNGTransform function, which has been called on the client side before.
 		/// The ticket contains RANDOM and should be used to compute a new GFR on the client side which will be compared to the GFR in the ticket to verify the correct dongle access, so NGEncrypted should contained GFR.
 		/// Ocasionally this function may return an error due to insufficient licences.
 		/// In that case the client has to take appropriate action. Options: wait until a licence is available or terminate the client.
@@ -71,7 +71,7 @@ namespace Evvovik.License.CryptoModule.Interfaces
 
 		/// <summary>
 		/// Has to be called when the execution context for LM function will terminate.
-		/// By means of the function call ReturnTicket the reservation of a licence for cientFunction can be released explicitly. 
+		/// By means of the function call ReturnTicket the reservation of a licence for clientFunction can be released explicitly. 
 		/// Clients should be programmed in such a way that this method will be called whenever possible.
 		/// When the original context of the calling client for the given LM-function can not end properly
 		/// (e.g. by “Stop process” from within Windows TaskManager)

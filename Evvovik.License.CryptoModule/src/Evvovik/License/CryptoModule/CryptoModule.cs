@@ -31,7 +31,7 @@ namespace Evvovik.License.CryptoModule
   private const string REQUEST_COMMAND_ACTIVATION        = "Activation";
   private const string REQUEST_COMMAND_INVENTORY         = "Inventory";
   private const string REQUEST_COMMAND_LICENSE_REQUEST   = "LicenseRequest";
-  private const string REQUEST_COMMAND_LICNENSE_RETURN   = "LicenseReturn";
+  private const string REQUEST_COMMAND_LICENSE_RETURN   = "LicenseReturn";
   private const string REQUEST_COMMAND_TICKET_RENEW      = "TicketRenew";
         private const string REQUEST_COMMAND_REVOCATION        = "Revocation";
         private const string REQUEST_COMMAND_STATUS            = "STATUS";
@@ -266,7 +266,7 @@ namespace Evvovik.License.CryptoModule
     }
 
     //License Return---------------
-    if (command.Equals(REQUEST_COMMAND_LICNENSE_RETURN))
+    if (command.Equals(REQUEST_COMMAND_LICENSE_RETURN))
     {
 
      //here we get tha data from the request data
