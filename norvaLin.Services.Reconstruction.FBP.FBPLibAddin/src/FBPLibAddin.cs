@@ -425,10 +425,9 @@ namespace norvaLin.Services.Reconstruction.FBP
                 else
                 {
                     DoseAreaProductParams doseareaproductparams = null;
-                    string path = null;
                     // A config file, if present, overrides the built-in area and dose tables. When
                     // it is missing or fails to load, the defaults apply.
-                    path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\evvovik\CBRecoServer\config";
+                    string path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\evvovik\CBRecoServer\config";
                     path = Path.GetFullPath(path) + @"\" + "DoseAreaProductParams.xml";
                     if (File.Exists(path))
                         doseareaproductparams = GenericSerializer<DoseAreaProductParams>.LoadXml(path);
