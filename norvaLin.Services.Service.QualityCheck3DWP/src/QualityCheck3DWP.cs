@@ -229,10 +229,9 @@ namespace norvaLin.Services.Service.QualityCheck
 
          m_FBPSlicing.ProcessSlices();
          
-         TaskImage slice = new TaskImage();
          // The centre slice is used for noise, the central mean and the central ROI. The three
          // neighbouring slices are averaged for the bottom ROIs.
-         slice = m_FBPSlicing.GetSlice(m_imgPosMid, FBPLibSlicing.Orientation.Axial);
+         TaskImage slice = m_FBPSlicing.GetSlice(m_imgPosMid, FBPLibSlicing.Orientation.Axial);
 
          TaskImage[] slices = new TaskImage[3];
          slices[0] = m_FBPSlicing.GetSlice(m_QCParams.SlicePosition, FBPLibSlicing.Orientation.Axial);
@@ -241,9 +240,9 @@ namespace norvaLin.Services.Service.QualityCheck
 
          // This is a copy so that the drawn ROI borders change only the image written to disk, not
          // the slicer's data.
-         ushort[] slice1 = new ushort[slice.SizeX * slice.SizeY];
-         slice.Data.CopyTo(slice1, 0);
-         ushort[] bindedImages = this.ImageBinding(slices);
+         ushort[] markedSlice = new ushort[slice.SizeX * slice.SizeY];
+         slice.Data.CopyTo(markedSlice, 0);
+         ushort[] boundImages = this.ImageBinding(slices);
 
          // Any exception here is only logged, so results computed before the failure are still
          // saved with the remaining fields left at their earlier values.
@@ -251,25 +250,25 @@ namespace norvaLin.Services.Service.QualityCheck
          {
             uint width = slice.SizeX;
             uint height = slice.SizeY;
-            double dMean = this.Mean(ref slice1, width, height, m_QCParams.NOISE_ROI40);
-            double dVariance = this.StdDeviation(ref slice1, width, height, m_QCParams.NOISE_ROI40, dMean);
+            double dMean = this.Mean(ref markedSlice, width, height, m_QCParams.NOISE_ROI40);
+            double dDeviation = this.StdDeviation(ref markedSlice, width, height, m_QCParams.NOISE_ROI40, dMean);
             m_QCParams.MeanCentral.Result = (float)Math.Round(dMean);
-            m_QCParams.DeviationCentral.Result = (float)Math.Round(dVariance);
+            m_QCParams.DeviationCentral.Result = (float)Math.Round(dDeviation);
 
-            m_QCParams.ROI10Param_Center.Result = (float)Math.Round(this.Mean(ref slice1, width, height, m_QCParams.ROI10_Center));
+            m_QCParams.ROI10Param_Center.Result = (float)Math.Round(this.Mean(ref markedSlice, width, height, m_QCParams.ROI10_Center));
 
             // ROI borders are drawn only after the means of the same image have been taken,
             // because the border pixels would otherwise change the values.
-            this.DrawROI(ref slice1, width, height, m_QCParams.NOISE_ROI40);
-            this.DrawROI(ref slice1, width, height, m_QCParams.ROI10_Center);
+            this.DrawROI(ref markedSlice, width, height, m_QCParams.NOISE_ROI40);
+            this.DrawROI(ref markedSlice, width, height, m_QCParams.ROI10_Center);
 
-            m_QCParams.ROIButtomParam_0.Result = (float)Math.Round(this.Mean(ref bindedImages, width, height, m_QCParams.ROIButtom_0));
-            m_QCParams.ROIButtomParam_90.Result = (float)Math.Round(this.Mean(ref bindedImages, width, height, m_QCParams.ROIButtom_90));
-            m_QCParams.ROIButtomParam_270.Result = (float)Math.Round(this.Mean(ref bindedImages, width, height, m_QCParams.ROIButtom_270));
+            m_QCParams.ROIButtomParam_0.Result = (float)Math.Round(this.Mean(ref boundImages, width, height, m_QCParams.ROIButtom_0));
+            m_QCParams.ROIButtomParam_90.Result = (float)Math.Round(this.Mean(ref boundImages, width, height, m_QCParams.ROIButtom_90));
+            m_QCParams.ROIButtomParam_270.Result = (float)Math.Round(this.Mean(ref boundImages, width, height, m_QCParams.ROIButtom_270));
 
-            this.DrawROI(ref bindedImages, width, height, m_QCParams.ROIButtom_0);
-            this.DrawROI(ref bindedImages, width, height, m_QCParams.ROIButtom_90);
-            this.DrawROI(ref bindedImages, width, height, m_QCParams.ROIButtom_270);
+            this.DrawROI(ref boundImages, width, height, m_QCParams.ROIButtom_0);
+            this.DrawROI(ref boundImages, width, height, m_QCParams.ROIButtom_90);
+            this.DrawROI(ref boundImages, width, height, m_QCParams.ROIButtom_270);
 
             // The central ROI10 gray value is mapped to 0 and the 90° bottom ROI to -1000. This
             // must run after both means and before any GetApproxHUVal call.
@@ -317,12 +316,12 @@ namespace norvaLin.Services.Service.QualityCheck
          writer.CBTag.NoOfPartImages = 1;
          writer.CBTag.PartImageNo = 1;
          writer.CBTag.strProgramBaseName = "QualityCheck3DWPPlugin";
-         writer.Write(folder + "\\QualityCheck3DSlice_WP.img", slice1);
-         var writer1 = new IMGImageFile(slices[0].SizeX, slices[0].SizeY);
-         writer1.CBTag.NoOfPartImages = 1;
-         writer1.CBTag.PartImageNo = 1;
-         writer1.CBTag.strProgramBaseName = "QualityCheck3DWPPlugin";
-         writer1.Write(folder + "\\QualityCheck3DSlice_WPExt.img", bindedImages);
+         writer.Write(folder + "\\QualityCheck3DSlice_WP.img", markedSlice);
+         var extWriter = new IMGImageFile(slices[0].SizeX, slices[0].SizeY);
+         extWriter.CBTag.NoOfPartImages = 1;
+         extWriter.CBTag.PartImageNo = 1;
+         extWriter.CBTag.strProgramBaseName = "QualityCheck3DWPPlugin";
+         extWriter.Write(folder + "\\QualityCheck3DSlice_WPExt.img", boundImages);
 
          return GenericSerializer<QualityCheck3DWPParams>.GetXmlString(this.m_QCParams);
       }
