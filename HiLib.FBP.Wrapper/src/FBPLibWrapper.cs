@@ -49,9 +49,9 @@ namespace HiLib.FBP
             }
             finally
             {
-                // If Construct throws, constructed stays false and this frees the raw block, so a failed
-                // construction leaks no native memory. A null allocation leaves m_pFBPLib null
-                // instead of throwing.
+                // If Construct throws, constructed stays false and this frees the raw block, so a
+                // failed construction leaks no native memory. A null allocation leaves m_pFBPLib
+                // null instead of throwing.
                 if (!constructed)
                 {
                     NativeHeap.Free(pCFBPLib);
